@@ -1,0 +1,6 @@
+using UnityEngine;
+public sealed class ForgeBreakFragments:MonoBehaviour{readonly Transform[] pieces=new Transform[27];readonly Vector3[] velocity=new Vector3[27],spin=new Vector3[27];readonly float[] age=new float[27];int cursor;
+ public void Initialize(Material material){for(int i=0;i<pieces.Length;i++){GameObject g=GameObject.CreatePrimitive(PrimitiveType.Cube);g.name="Transient steel shard";g.transform.SetParent(transform,false);Destroy(g.GetComponent<Collider>());if(material)g.GetComponent<Renderer>().sharedMaterial=material;pieces[i]=g.transform;age[i]=2f;g.SetActive(false);}}
+ public void Emit(Vector3 origin){for(int i=0;i<9;i++){int index=cursor++%pieces.Length;var t=pieces[index];if(!t)continue;t.SetPositionAndRotation(origin+new Vector3((i-4)*0.032f,0.025f,0),Quaternion.identity);t.localScale=new Vector3(0.055f,0.013f,0.020f+i%3*0.014f);velocity[index]=new Vector3((i-4)*0.17f,1.3f+i%3*0.3f,(i%2==0?1:-1)*0.3f);spin[index]=new Vector3(i+1,3,5-i)*57.29578f;age[index]=0;t.gameObject.SetActive(true);}}
+ void Update(){float dt=Time.deltaTime;for(int i=0;i<pieces.Length;i++){if(age[i]>=1.25f||!pieces[i])continue;age[i]+=dt;var t=pieces[i];if(age[i]>=1.25f){t.gameObject.SetActive(false);continue;}t.position+=velocity[i]*dt+Physics.gravity*(0.5f*dt*dt);velocity[i]+=Physics.gravity*dt;t.Rotate(spin[i]*dt,Space.World);}}
+}

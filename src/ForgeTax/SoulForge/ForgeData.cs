@@ -1,0 +1,13 @@
+using System;
+using System.Security.Cryptography;
+using UnityEngine;
+
+public enum ForgeOutcome { Destruction, Damage, Hold, Success, GreatSuccess }
+public enum ForgeElement { Iron, Fire, Water, Growth, Earth, Lightning }
+
+[Serializable]
+public struct ForgeProbabilityModifiers
+{
+    [Min(0)] public float successWeightBonusPercent;
+    [Min(0)] public float greatSuccessWeightBonusPercent;
+}
