@@ -24,6 +24,7 @@ namespace ForgeTax.Host
             while (!Application.isQuitting && (line = Console.In.ReadLine()) != null)
                 try { Run(line, Console.Out); }
                 catch (Exception e) when (e is FormatException or ArgumentException or IndexOutOfRangeException) { Console.Error.WriteLine($"bad command '{line.Trim()}': {e.Message}"); }
+            Application.Quit();
             return 0;
         }
 
@@ -32,6 +33,9 @@ namespace ForgeTax.Host
         {
             var game = typeof(GPT6ForgeRoom).Assembly;
             SceneManager.Loader = Scenes.Build;
+            // the project's art is absent: sounds are silent blanks and shaders bare names
+            Resources.Placeholder = (path, type) => type == typeof(AudioClip) ? AudioClip.Create(path, 4410, 1, 44100, false)
+                : type == typeof(Shader) ? Shader.Find(path) : null;
             PlayerLoop.RunInitializers(RuntimeInitializeLoadType.SubsystemRegistration, game);
             PlayerLoop.RunInitializers(RuntimeInitializeLoadType.AfterAssembliesLoaded, game);
             PlayerLoop.RunInitializers(RuntimeInitializeLoadType.BeforeSplashScreen, game);
@@ -60,8 +64,8 @@ namespace ForgeTax.Host
                 case "mousedown": InputFeed.Button(ButtonOf(arg), true); Frames(1); break;
                 case "mouseup": InputFeed.Button(ButtonOf(arg), false); Frames(1); break;
                 case "move": InputFeed.MoveMouse(new Vector2(F(0), F(1))); Frames(1); break;
-                case "pointer": InputFeed.Pointer(new Vector2(F(0), Screen.height - F(1))); Frames(1); break;
-                case "tap": InputFeed.Pointer(new Vector2(F(0), Screen.height - F(1))); Frames(1); InputFeed.Button(0, true); Frames(1); InputFeed.Button(0, false); Frames(1); break;
+                case "pointer": InputFeed.Pointer(new Vector2(F(0), UnityEngine.Screen.height - F(1))); Frames(1); break;
+                case "tap": InputFeed.Pointer(new Vector2(F(0), UnityEngine.Screen.height - F(1))); Frames(1); InputFeed.Button(0, true); Frames(1); InputFeed.Button(0, false); Frames(1); break;
                 case "type": InputFeed.Type(arg); Frames(1); break;
                 case "wait": Wait(F(0)); break;
                 case "frames": Frames(int.Parse(arg)); break;

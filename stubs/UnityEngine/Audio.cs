@@ -35,7 +35,7 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         public AudioClip clip;
-        public float volume = 1, pitch = 1, spatialBlend, minDistance = 1, maxDistance = 500, dopplerLevel = 1;
+        public float volume = 1, pitch = 1, panStereo, spatialBlend, minDistance = 1, maxDistance = 500, dopplerLevel = 1;
         public bool loop, playOnAwake = true, mute, ignoreListenerPause;
         public int priority = 128;
         public AudioRolloffMode rolloffMode;

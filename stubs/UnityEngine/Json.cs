@@ -67,7 +67,7 @@ namespace UnityEngine
             if (t.IsArray) return !inner && t.GetArrayRank() == 1 && Serializable(t.GetElementType(), true);
             if (IsList(t)) return !inner && Serializable(t.GetGenericArguments()[0], true);
             if (typeof(Object).IsAssignableFrom(t) || t.IsAbstract || t.IsInterface || t.ContainsGenericParameters || t.Assembly == core) return false;
-            return t.Assembly == engine && t.IsValueType || t.IsSerializable;
+            return t.Assembly == engine && t.IsValueType || t.IsDefined(typeof(SerializableAttribute), false);
         }
 
         static IEnumerable<FieldInfo> Fields(Type t)
@@ -78,7 +78,7 @@ namespace UnityEngine
             var seen = new HashSet<string>();
             foreach (var x in chain)
                 foreach (var f in x.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && Serializable(f.FieldType) && seen.Add(f.Name))
+                    if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && (f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && Serializable(f.FieldType) && seen.Add(f.Name))
                         yield return f;
         }
 

@@ -39,7 +39,7 @@ namespace UnityEngine
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static SystemLanguage systemLanguage => SystemLanguage.Korean;
         public static event Action quitting;
-        public static void Quit() { if (isQuitting) return; isQuitting = true; quitting?.Invoke(); }
+        public static void Quit() { if (isQuitting) return; isQuitting = true; quitting?.Invoke(); foreach (var m in PlayerLoop.Behaviours) PlayerLoop.Call(m, "OnApplicationQuit"); }
         public static void OpenURL(string url) => Debug.Log("OpenURL " + url);
     }
     public enum RuntimePlatform { LinuxPlayer = 13, WindowsPlayer = 2, OSXPlayer = 1 }

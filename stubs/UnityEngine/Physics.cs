@@ -70,6 +70,7 @@ namespace UnityEngine
     public sealed class Rigidbody : Component
     {
         public bool isKinematic, useGravity = true, detectCollisions = true, freezeRotation;
+        public int excludeLayers, includeLayers;
         public float mass = 1, linearDamping, angularDamping = .05f, maxAngularVelocity = 7, maxLinearVelocity = 1e16f;
         public float drag { get => linearDamping; set => linearDamping = value; }
         public float angularDrag { get => angularDamping; set => angularDamping = value; }

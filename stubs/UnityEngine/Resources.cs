@@ -32,6 +32,9 @@ namespace UnityEngine
             list.Add(asset);
         }
 
+        /// <summary>Host side: blank placeholder art for a path that holds none (null when the host has none of that kind).</summary>
+        public static Func<string, Type, Object> Placeholder;
+
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type type)
@@ -41,7 +44,7 @@ namespace UnityEngine
                 for (int i = list.Count - 1; i >= 0; i--)
                     if (list[i] && type.IsInstanceOfType(list[i])) return list[i];
             if (loaded.TryGetValue((Root, key, type), out var cached) && cached) return cached;
-            var asset = FromFile(key, type);
+            var asset = FromFile(key, type) ?? Placeholder?.Invoke(key, type);
             if (asset) loaded[(Root, key, type)] = asset;
             return asset;
         }

@@ -2,8 +2,8 @@ using System;
 using System.Security.Cryptography;
 using UnityEngine;
 
-public enum ForgeOutcome { Destruction, Damage, Hold, Success, GreatSuccess }
-public enum ForgeElement { Iron, Fire, Water, Growth, Earth, Lightning }
+public enum ForgeOutcome { Destruction, Damage, Hold, Success, GreatSuccess, None }
+public enum ForgeElement { Iron, Fire, Water, Growth, Earth, Lightning, None }
 
 [Serializable]
 public struct ForgeProbabilityModifiers

@@ -169,7 +169,7 @@ public static class ForgeEconomy
         s.resultStreak = s.resultStreak > 0 && s.lastOutcome == raw ? s.resultStreak + 1 : 1; s.lastOutcome = raw;
         ForgeOutcome final = raw;
         bool blocked = false, cancelled = false;
-        if (raw == ForgeOutcome.Destroy)
+        if (raw == ForgeOutcome.Destruction)
         {
             e.holdStreak = e.successStreak = e.alternating = e.diversityMask = e.diversityCount = 0;
             if (startedWard) { Proc(s, "ward", ForgeLocalization.T("ui.d181d90834"), before, b); RollDuplicate(s, r, b, random); return ""; }

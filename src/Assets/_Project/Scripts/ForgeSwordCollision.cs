@@ -44,7 +44,7 @@ public static class ForgeSwordCollision {
             }
             if (!sliceCovered) continue;
             BoxCollider box = hull.AddComponent<BoxCollider>();
-            box.center = hullBounds.center; box.size = Vector3.Max(hullBounds.size, Vector3.one * .025f); box.enabled = sword.place == GPT6Sword.Place.Forge || sword.place == GPT6Sword.Place.Tribute; box.isTrigger = sword.place == GPT6Sword.Place.Tribute; }
+            box.center = hullBounds.center; box.size = Vector3.Max(hullBounds.size, Vector3.one * .025f); box.enabled = sword.place == GPT6Sword.Place.Floor || sword.place == GPT6Sword.Place.Tribute; box.isTrigger = sword.place == GPT6Sword.Place.Tribute; }
         }
         sword.RefreshPickupColliders();
     }

@@ -279,7 +279,7 @@ public sealed class ForgeLanguageMenu : MonoBehaviour
         var rail = new Rect(341,y + 44,809,34); Box(new Rect(rail.x,rail.y + 14,rail.width,4), new Color(.23f,.21f,.16f));
         Box(new Rect(rail.x,rail.y + 14,rail.width * Mathf.InverseLerp(min,max,value),4), Ink);
         Box(new Rect(rail.x + rail.width * Mathf.InverseLerp(min,max,value) - 5,rail.y + 7,10,18), Ink);
-        var bar = new GUIStyle(GUIStyle.none) { fixedHeight = 34 }, thumb = new GUIStyle(GUIStyle.none) { fixedWidth = 16, fixedHeight = 34 };
+        GUIStyle bar = new GUIStyle(GUIStyle.none) { fixedHeight = 34 }, thumb = new GUIStyle(GUIStyle.none) { fixedWidth = 16, fixedHeight = 34 };
         float next = GUI.HorizontalSlider(rail, value, min, max, bar, thumb);
         if (Mathf.Abs(next - value) < .00001f) return false; value = next; return true;
     }
