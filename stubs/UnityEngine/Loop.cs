@@ -31,7 +31,7 @@ namespace UnityEngine
         public static bool isFocused => true;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
-        public static bool isQuitting { get; private set; }
+        public static bool isQuitting { get; internal set; }
         public static string persistentDataPath => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ForgeTax");
         public static string dataPath => AppContext.BaseDirectory;
         public static string version => "1.0";
@@ -253,6 +253,7 @@ namespace UnityEngine
         /// <summary>Runs [RuntimeInitializeOnLoadMethod] methods of the given assemblies of one load type.</summary>
         public static void RunInitializers(RuntimeInitializeLoadType type, params Assembly[] assemblies)
         {
+            if (type == RuntimeInitializeLoadType.SubsystemRegistration) Application.isQuitting = false;
             foreach (var a in assemblies)
                 foreach (var t in a.GetTypes())
                     foreach (var m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))

@@ -59,9 +59,26 @@ namespace UnityEngine
         protected override Bounds Local => new Bounds(center, new Vector3(radius * 2, height, radius * 2));
         public CollisionFlags Move(Vector3 motion)
         {
+            // no collision but the ground: it stands on the highest collider top under it within a step
+            var from = transform.position;
+            float feet = bounds.min.y;
             transform.position += motion;
-            velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero;
-            isGrounded = motion.y <= 0;
+            isGrounded = false;
+            if (motion.y <= 0)
+            {
+                var p = transform.position; float ground = float.NegativeInfinity;
+                foreach (var go in GameObject.all.ToArray())
+                    if (go && go.activeInHierarchy && go != gameObject)
+                        foreach (var c in go.GetComponents<Collider>())
+                        {
+                            if (!c.Live || c.isTrigger || c is CharacterController) continue;
+                            var b = c.bounds;
+                            if (p.x >= b.min.x && p.x <= b.max.x && p.z >= b.min.z && p.z <= b.max.z && b.max.y <= feet + stepOffset) ground = Mathf.Max(ground, b.max.y);
+                        }
+                float drop = bounds.min.y - ground;
+                if (drop <= skinWidth) { transform.position += Vector3.up * (-drop); isGrounded = true; }
+            }
+            velocity = Time.deltaTime > 0 ? (transform.position - from) / Time.deltaTime : Vector3.zero;
             return collisionFlags = isGrounded ? CollisionFlags.Below : CollisionFlags.None;
         }
         public bool SimpleMove(Vector3 speed) { Move(speed * Time.deltaTime); return true; }
