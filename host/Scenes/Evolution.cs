@@ -26,7 +26,7 @@ namespace ForgeTax.Host
         /// lines (one model per grade band, 0..10) and the authored contacts (by id - 1). Built once per run.</summary>
         public static void RegisterEvolutionSet()
         {
-            if (evolutionSet) return;
+            if (evolutionSet && evolutionSet.catalogue.entries.All(e => e.prefab)) return;
             var catalogue = Resources.Load<EvolutionCatalogue>("Forge/Evolution/Catalogue");
             catalogue.name = "Sword evolution catalogue";
             foreach (var e in catalogue.entries) e.prefab = Model(e);
@@ -204,12 +204,13 @@ namespace ForgeTax.Host
 
         /// <summary>Inactive root "Prefabs" (kept across scene loads) that holds the templates: a template stays active
         /// itself, so its clones come out active, but nothing under the inactive root wakes or is found as live.</summary>
+        static Transform shelf;
+        // the prefab assets: kept across scene loads, never awake, never found as scene objects
         static Transform PrefabShelf()
         {
-            var shelf = Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None).FirstOrDefault(t => t.parent == null && t.name == "Prefabs");
             if (shelf) return shelf;
-            var go = new GameObject("Prefabs"); go.SetActive(false); Object.DontDestroyOnLoad(go);
-            return go.transform;
+            var go = new GameObject("Prefabs") { hideFlags = HideFlags.HideAndDontSave }; go.SetActive(false); Object.DontDestroyOnLoad(go);
+            return shelf = go.transform;
         }
 
         static Transform Node(Transform parent, string name, Vector3 position)

@@ -107,7 +107,6 @@ namespace ForgeTax.Host
             // ---- 08 / TRIBUTE METER: required and delivered value beside the window ----
             var meterRoot = At(R, "08 / TRIBUTE METER", new Vector3(-.8f, 0, 2.28f));
             Part(meterRoot, "Meter board", new Vector3(0, 1.75f, 0), new Vector3(.72f, .56f, .03f), slate);
-            Label(meterRoot, "Meter title", new Vector3(0, 1.98f, -.02f), "상납 가치", .0022f);
             Label(meterRoot, "Required caption", new Vector3(-.32f, 1.88f, -.02f), "검 요구가치", .0018f, TextAnchor.MiddleLeft);
             var meter = meterRoot.gameObject.AddComponent<ForgeTributeMeter>();
             meter.room = room; meter.bellLight = bellLight;
@@ -241,7 +240,7 @@ namespace ForgeTax.Host
             display.streakText = Label(head, "Frenzy charge", new Vector3(.6f, .012f, -.071f), "", .0025f, TextAnchor.MiddleRight);
             display.contextText = Label(head, "Context", new Vector3(-.6f, -.04f, -.071f), "", .00235f, TextAnchor.MiddleLeft);
             Label(head, "Grade caption", new Vector3(.3f, .216f, -.071f), "", .00225f, TextAnchor.MiddleLeft);
-            Label(head, "Value caption", new Vector3(-.6f, .102f, -.071f), "", .00225f, TextAnchor.MiddleLeft);
+            Label(head, "Value caption", new Vector3(-.6f, .102f, -.071f), "상납 가치", .00225f, TextAnchor.MiddleLeft);
             Part(head, "Header separator", new Vector3(0, .16f, -.058f), new Vector3(1.26f, .004f, .002f), brass);
             Part(head, "Results rule", new Vector3(0, .047f, -.058f), new Vector3(1.26f, .004f, .002f), brass);
             string[] outcomes = { "파괴", "손상", "유지", "성공", "대성공" };

@@ -59,7 +59,7 @@ namespace UnityEngine
             var found = new List<T>();
             foreach (var go in GameObject.all.ToArray())
             {
-                if (!go || (inactive == FindObjectsInactive.Exclude && !go.activeInHierarchy)) continue;
+                if (!go || (inactive == FindObjectsInactive.Exclude && !go.activeInHierarchy) || (go.transform.root.gameObject.hideFlags & HideFlags.DontSave) != 0) continue;
                 if (go is T g) found.Add(g);
                 foreach (var c in go.components) if (c is T t && c) found.Add(t);
             }
