@@ -98,7 +98,7 @@ namespace ForgeTax.Host
             }
             return w.ToString();
         }
-        static string Flat(string s) => System.Text.RegularExpressions.Regex.Replace(s, "<[^>]+>", "").Replace("\n", " | ");
+        static string Flat(string s) => System.Text.RegularExpressions.Regex.Replace(s, "</?(b|i|size|color|material|quad)(=[^<>]*)?>", "").Replace("\n", " | ");
         static string Path(Transform t) => t.parent == null ? t.name : Path(t.parent) + "/" + t.name;
     }
 }

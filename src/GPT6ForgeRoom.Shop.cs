@@ -81,7 +81,8 @@ public sealed partial class GPT6ForgeRoom
         swapOffer = -1;
         telemetry.Purchase(false);
         SyncSlots();
-        string id = Campaign.offers[offer].id;
+        string id = Campaign.offers[offer].id; ForgeItemDefinition item = ForgeEconomy.Item(id);
+        Notice(ForgeLocalization.F("notice.bought", ForgeLocalization.T("item." + id + ".name", item.name)));
         foreach (GPT6ItemSlot slot in deskSlots)
             if (slot && Campaign.relics[slot.index]?.id == id)
             { slot.Reveal(0); sound.PlayCue(GPT6ForgeAudio.Cue.RelicAcquire, slot.transform.position); }

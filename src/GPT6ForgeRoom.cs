@@ -533,8 +533,8 @@ public sealed partial class GPT6ForgeRoom : MonoBehaviour
         return ForgeSaveStore.Write("run", run);
     }
 
-    // An empty record reads back as no run.
-    public bool DiscardSavedRun() { saved = null; return ForgeSaveStore.Write("run", new ForgeSavedRun()); }
+    // JsonUtility writes no nulls (an empty record would read back as a blank run): a finished record reads back as no run.
+    public bool DiscardSavedRun() { saved = null; return ForgeSaveStore.Write("run", new ForgeSavedRun { campaign = new ForgeCampaign { finished = true } }); }
 
     void Restore(ForgeSavedRun run)
     {

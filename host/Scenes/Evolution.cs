@@ -113,7 +113,8 @@ namespace ForgeTax.Host
                 rig.grade = e.grade; rig.displayName = e.displayName; rig.energyColor = glow;
                 rig.rotors = new[] { Ring(body, "Rune ring 1", top * .55f, .24f, gem), Ring(body, "Rune ring 2", top * .75f, .18f, gem) };
                 rig.rotorSpeeds = new[] { 90f, -70f };
-                rig.satellites = Enumerable.Range(0, 3).Select(i => Cube(body, "Rune stone " + (i + 1), new Vector3(Mathf.Cos(i * 2.1f) * .3f, top * .6f, Mathf.Sin(i * 2.1f) * .3f), Vector3.one * .05f, gem).transform).ToArray();
+                float orbit = .3f + (e.grade - 10) * .04f; // from +14 the stones orbit wider than the tribute window's opening
+                rig.satellites = Enumerable.Range(0, 3).Select(i => Cube(body, "Rune stone " + (i + 1), new Vector3(Mathf.Cos(i * 2.1f) * orbit, top * .6f, Mathf.Sin(i * 2.1f) * orbit), Vector3.one * .05f, gem).transform).ToArray();
                 rig.abyssRenderer = Cube(body, "Abyss core", new Vector3(0, top * .5f, -.02f), new Vector3(width * .5f, (top - .55f) * .7f, .01f), Lit("Abyss", Color.black, 0, glow, "ForgeTax/RunebladeAbyss"));
                 rig.emissiveRenderers = new[] { jewel };
                 rig.ambientParticles = ambient; rig.awakeningParticles = burst;

@@ -59,7 +59,7 @@ namespace ForgeTax.Host
 
             // ---- 01 / ANVIL: the anvil, its socket and strike contact, the readout on its face, the work stand ----
             var anvil = At(R, "01 / ANVIL", new Vector3(0, 0, .85f));
-            Station(anvil, Kind.Anvil, "모루", "달군 검을 올려놓고 좌클릭으로 내리친다. 우클릭으로 검을 다시 든다.");
+            Station(anvil, Kind.Anvil, "모루", "달군 검을 올리고 망치질합니다.");
             Part(anvil, "Anvil foot", new Vector3(0, .08f, 0), new Vector3(.6f, .16f, .45f), iron, true);
             Part(anvil, "Anvil waist", new Vector3(0, .45f, 0), new Vector3(.34f, .6f, .28f), iron, true);
             Part(anvil, "Anvil head", new Vector3(0, .86f, 0), new Vector3(1.05f, .2f, .38f), iron, true);
@@ -72,7 +72,7 @@ namespace ForgeTax.Host
 
             // ---- 02 / FURNACE: body, mouth (its up points into the fire), light, fire ----
             var furnace = At(R, "02 / FURNACE", new Vector3(-2.2f, 0, .7f));
-            Station(furnace, Kind.Furnace, "화로", "검을 들고 E: 검을 달군다. 달군 검만 모루에서 칠 수 있다.");
+            Station(furnace, Kind.Furnace, "화로", "검을 넣어 달굽니다.");
             Part(furnace, "Furnace body", new Vector3(0, .85f, 0), new Vector3(1.1f, 1.7f, 1.3f), stone, true);
             Part(furnace, "Coal bed", new Vector3(.53f, .95f, 0), new Vector3(.05f, .3f, .55f), ember, true);
             room.furnaceMouth = At(furnace, "Furnace mouth", new Vector3(.56f, .95f, 0), Quaternion.Euler(0, 0, 90));
@@ -82,12 +82,12 @@ namespace ForgeTax.Host
             Part(furnace, "Heat shimmer / furnace mouth only", new Vector3(.6f, 1.2f, 0), new Vector3(.01f, .35f, .5f), Additive("Heat shimmer"));
 
             var vent = At(R, "07 / FORGE VENT", new Vector3(-2.2f, 2.35f, .7f));
-            Station(vent, Kind.Vent, "환기구", "화로의 연기와 열기가 빠져나가는 굴뚝.");
+            Station(vent, Kind.Vent, "환기구", "연기가 빠져나가는 곳.");
             Part(vent, "Vent hood", Vector3.zero, new Vector3(1f, .5f, 1f), iron, true);
 
             // ---- 03 / TRIBUTE WINDOW: opening in the back wall, sill, bars, the dragon beyond ----
             var window = At(R, "03 / TRIBUTE WINDOW", new Vector3(.45f, 0, 2.46f));
-            Station(window, Kind.Window, "상납 창구", "검을 들고 E: 창구에 올린다. 빈손으로 E: 마지막에 올린 검을 되가져온다.");
+            Station(window, Kind.Window, "상납 창구", "용에게 바칠 검을 올려놓습니다. 빈손이면 마지막 검을 되가져옵니다.");
             Part(window, "Tribute sill", new Vector3(.22f, 1.065f, -.48f), new Vector3(1.5f, .1f, .66f), stone, true);
             var opening = At(window, "Tribute opening", new Vector3(.22f, 1.4f, -.42f));
             var trigger = opening.gameObject.AddComponent<BoxCollider>(); trigger.size = new Vector3(1.5f, .55f, .5f); trigger.isTrigger = true;
@@ -98,9 +98,9 @@ namespace ForgeTax.Host
             room.dragon = Dragon(window, room, iron, ember, sparks, stone);
 
             // ---- 04 / BELL: the bell the player rings to call the dragon ----
-            var bell = At(R, "04 / BELL", new Vector3(1.85f, 0, 2.2f));
-            Station(bell, Kind.Bell, "종", "E: 종을 쳐서 용을 부른다. 창구에 올린 검으로 상납을 정산한다.");
-            Part(bell, "Bell bracket", new Vector3(0, 1.72f, .08f), new Vector3(.06f, .06f, .2f), iron);
+            var bell = At(R, "04 / BELL", new Vector3(2.0f, 0, 2.05f));
+            Station(bell, Kind.Bell, "종", "상납을 마쳤으면 종을 칩니다.");
+            Part(bell, "Bell bracket", new Vector3(0, 1.74f, .13f), new Vector3(.05f, .05f, .36f), iron);
             room.bellButton = Part(bell, "Bell", new Vector3(0, 1.5f, 0), new Vector3(.22f, .16f, .22f), brass, true, PrimitiveType.Cylinder);
             var bellLight = Lamp(bell, "Bell lamp", new Vector3(0, 1.75f, -.15f), new Color(.3f, 1f, .4f), 0, 1.5f);
 
@@ -118,7 +118,7 @@ namespace ForgeTax.Host
 
             // ---- 09 / LEDGER: round, quota and wallet ----
             var ledger = At(R, "09 / LEDGER", new Vector3(-1.6f, 0, 2.28f));
-            Station(ledger, Kind.Ledger, "장부", "오늘의 날짜, 요구 가치와 지갑.");
+            Station(ledger, Kind.Ledger, "장부", "오늘의 요구가치와 소지금.");
             Part(ledger, "Ledger board", new Vector3(0, 1.55f, 0), new Vector3(.6f, .45f, .03f), timber, true);
             room.ledgerText = Label(ledger, "Ledger text", new Vector3(-.27f, 1.7f, -.02f), "", .0022f, TextAnchor.UpperLeft, new Color(.2f, .14f, .08f));
 
@@ -171,7 +171,7 @@ namespace ForgeTax.Host
             Part(desk, "Desk body", new Vector3(0, .38f, .05f), new Vector3(1.2f, .74f, .5f), timber);
             room.deskSlots = Enumerable.Range(0, 8).Select(i =>
                 ItemSlot(desk, i, false, new Vector3(-.45f + (i % 4) * .3f, .81f, i < 4 ? -.13f : .13f), new Vector3(.26f, .08f, .2f),
-                    "유물 자리", "E: 유물을 버린다. 교체 중이면 새 유물을 이 자리에 넣는다.", brass)).ToArray();
+                    "유물", "상점의 유물은 사고, 선반의 유물은 버립니다.", brass)).ToArray();
 
             // ---- 12 / RELIC VENDING: shop windows, credit counter, sword intake, red reroll button ----
             var machine = At(R, "12 / RELIC VENDING", new Vector3(2.35f, 0, .5f), Quaternion.Euler(0, 90, 0));
@@ -181,16 +181,17 @@ namespace ForgeTax.Host
             Label(machine, "Vending sign", new Vector3(0, 1.98f, -.37f), "유물 상점", .0045f, TextAnchor.MiddleCenter, new Color(1f, .86f, .5f));
             room.shopSlots = Enumerable.Range(0, 3).Select(i =>
                 ItemSlot(machine, i, true, new Vector3(-.28f + i * .28f, 1.42f, -.37f), new Vector3(.25f, .3f, .06f),
-                    "유물 진열창", "E: 검 교환권으로 이 유물을 산다.", brass)).ToArray();
+                    "유물", "상점의 유물은 사고, 선반의 유물은 버립니다.", brass)).ToArray();
             vending.priceIcons = Enumerable.Range(0, 3).Select(i => Part(machine, "Price icon " + (i + 1), new Vector3(-.36f + i * .28f, 1.14f, -.37f), Vector3.one * .03f, brass).gameObject).ToArray();
             vending.creditText = Label(machine, "Credit counter", new Vector3(-.22f, 1.72f, -.37f), "00", .006f, TextAnchor.MiddleCenter, new Color(.88f, .81f, .63f));
             vending.rerollText = Label(machine, "Reroll price", new Vector3(.22f, .75f, -.37f), "", .0025f);
             var button = At(machine, "Reroll button", new Vector3(.22f, .9f, -.38f));
-            Station(button, Kind.Reroll, "다시 뽑기", "E: 골드를 내고 진열창을 새로 채운다.");
-            Part(button, "Red rocker", Vector3.zero, new Vector3(.12f, .1f, .05f), Paint("Red button", new Color(.8f, .06f, .04f), 0, new Color(.4f, .02f, .01f)), true);
+            Station(button, Kind.Reroll, "새로고침", "골드를 내고 유물 진열을 바꿉니다.");
+            Part(button, "Red rocker", Vector3.zero, new Vector3(.14f, .12f, .05f), Paint("Red button", new Color(.8f, .06f, .04f), 0, new Color(.4f, .02f, .01f)));
+            var reach = button.gameObject.AddComponent<BoxCollider>(); reach.size = new Vector3(.24f, .2f, .08f);
             vending.redButton = button;
             var intake = At(machine, "Sword intake", new Vector3(-.2f, .92f, -.45f));
-            Station(intake, Kind.SwordDeposit, "검 투입구", "검을 들고 E: 검을 넣고 검 교환권을 받는다. 어떤 검이든 가치는 같다.");
+            Station(intake, Kind.SwordDeposit, "검 투입구", "검 한 자루에 검 크레딧 하나.");
             Part(intake, "Intake bowl", Vector3.zero, new Vector3(.36f, .1f, .24f), brass, true);
             vending.intake = intake;
             room.vending = vending;

@@ -323,8 +323,8 @@ public sealed class RulesTests
         ForgeEconomy.Apply(s, ForgeOutcome.Success, r, b, Zero, inFever: true);
         Assert.Equal(10, e.charge); // frenzy strikes charge nothing
         Assert.False(ForgeEconomy.FinishFever(s, r, b, 8.9f));
+        Assert.False(ForgeReworkRules.Fever(e, 9f)); // over when the clock runs out, as FinishFever sees it
         Assert.True(ForgeEconomy.FinishFever(s, r, b, 9f));
-        Assert.False(ForgeReworkRules.Fever(e, 9f));
     }
 
     [Fact]
@@ -339,9 +339,10 @@ public sealed class RulesTests
         var memory = new ForgeStrikeMemory(s, r);
         ForgeEconomy.Apply(s, ForgeOutcome.Destruction, r, b, Zero);
         Assert.Equal((true, 1), (s.broken, r.brokenSwords));
+        PlayerLoop.Step(1f); // the frenzy keeps running meanwhile: 2 s left
         memory.Restore(r, Time.time);
         Assert.Equal((3, 1080d, false, 2, 0), (s.grade, s.value, s.broken, s.strikes, r.brokenSwords));
-        Assert.Equal(Time.time + 3, s.effects.feverUntil, 3);
+        Assert.Equal(Time.time + 2, s.effects.feverUntil, 3);
         Assert.True(ForgeReworkRules.Fever(s.effects, Time.time));
         Assert.Null(s.effects.sharedUndo);
     }
@@ -360,10 +361,10 @@ public sealed class RulesTests
         var spawned = Sword(4);
         spawned.worldTree = spawned.debugSpawned = true;
         ForgeCodex.Discover(spawned);
+        Assert.Null(ForgeCodex.Find(102)); // debug swords are not discoveries
         Assert.Equal(new[] { "FORGE_TREE20" }, earned); // FIRST10 is earned without a notice
         TestSetup.Restart();
         Assert.Equal(20, ForgeCodex.Find(110).best);
-        Assert.Null(ForgeCodex.Find(102));
         Assert.True(ForgeAchievements.Has("FORGE_FIRST10") && ForgeAchievements.Has("FORGE_TREE20"));
         ForgeAchievements.Initialize();
         c.GenerateOffers(Zero);

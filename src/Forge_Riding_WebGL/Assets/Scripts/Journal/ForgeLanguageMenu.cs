@@ -108,12 +108,12 @@ public sealed class ForgeLanguageMenu : MonoBehaviour
         if (!resolutions.Contains(current)) resolutions.Add(current);
         resolutions.Sort((a, b) => a.x != b.x ? a.x.CompareTo(b.x) : a.y.CompareTo(b.y));
         resolutionIndex = resolutions.IndexOf(current);
-        displayMode = Screen.fullScreenMode == FullScreenMode.FullScreenWindow ? 1 : 0;
+        displayMode = Screen.fullScreenMode == FullScreenMode.FullScreenWindow ? 0 : 1;
     }
     public void PreviewDisplay(int width, int height, int mode)
     {
         if (previousDisplay == null) previousDisplay = JsonUtility.FromJson<ForgeSettingsData>(JsonUtility.ToJson(ForgeUserSettings.Data));
-        previousDisplay.width = Screen.width; previousDisplay.height = Screen.height; previousDisplay.mode = Screen.fullScreenMode == FullScreenMode.FullScreenWindow ? 1 : 0;
+        previousDisplay.width = Screen.width; previousDisplay.height = Screen.height; previousDisplay.mode = Screen.fullScreenMode == FullScreenMode.FullScreenWindow ? 0 : 1;
         var data = ForgeUserSettings.Data; data.width = width; data.height = height; data.mode = mode; data.displayChosen = true;
         ForgeUserSettings.ApplyDisplay(); displayDeadline = Time.unscaledTime + 12;
     }
