@@ -178,7 +178,8 @@ namespace UnityEngine
             b.awoken = true; created[b] = order++;
             Call(b, "Awake");
         }
-        static int ExecutionOrder(Type t) => t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+        static readonly Dictionary<Type, int> orders = new();
+        static int ExecutionOrder(Type t) => orders.TryGetValue(t, out var o) ? o : orders[t] = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
 
         static List<Behaviour> Live() => GameObject.all.ToArray().Where(g => g && g.activeInHierarchy)
             .SelectMany(g => g.components.ToArray()).OfType<Behaviour>().Where(b => b && b.enabled && b.awoken)
@@ -192,11 +193,12 @@ namespace UnityEngine
             Time.unscaledDeltaTime = dt; Time.deltaTime = dt * Time.timeScale;
             Time.unscaledTime += dt; Time.time += Time.deltaTime; Time.frameCount++;
             InputFeed.NextFrame();
-            foreach (var b in Live()) if (!b.started && b.LiveNow) { b.started = true; Call(b, "Start"); }
-            foreach (var b in Live()) if (b.LiveNow) Call(b, "Update");
-            foreach (var m in Live().OfType<MonoBehaviour>()) { m.RunInvokes(); foreach (var c in m.routines.ToArray()) if (m.LiveNow || m.gameObject.activeInHierarchy) c.Advance(); }
-            foreach (var b in Live()) if (b.LiveNow) Call(b, "LateUpdate");
-            var gui = Live().OfType<MonoBehaviour>().Where(m => Find(m.GetType(), "OnGUI") != null).ToList();
+            var live = Live(); var monos = live.OfType<MonoBehaviour>().ToList();
+            foreach (var b in live) if (!b.started && b.LiveNow) { b.started = true; Call(b, "Start"); }
+            foreach (var b in live) if (b.LiveNow) Call(b, "Update");
+            foreach (var m in monos) { m.RunInvokes(); foreach (var c in m.routines.ToArray()) if (m.LiveNow || m.gameObject.activeInHierarchy) c.Advance(); }
+            foreach (var b in live) if (b.LiveNow) Call(b, "LateUpdate");
+            var gui = monos.Where(m => Find(m.GetType(), "OnGUI") != null).ToList();
             foreach (var e in GUIHost.FrameEvents())
             {
                 GUIHost.BeginPass(e);
@@ -204,7 +206,7 @@ namespace UnityEngine
                 foreach (var m in draw ? gui.OrderByDescending(GUIDepth.Of) : gui.OrderBy(GUIDepth.Of)) if (m.LiveNow) { GUIDepth.Current = m; GUIDepth.first = true; Call(m, "OnGUI"); }
                 GUIHost.EndPass();
             }
-            foreach (var m in Live().OfType<MonoBehaviour>()) foreach (var c in m.routines.ToArray()) if (c.endOfFrame) c.Advance(true);
+            foreach (var m in monos) foreach (var c in m.routines.ToArray()) if (c.endOfFrame) c.Advance(true);
             ProcessDestroys();
         }
 
