@@ -36,14 +36,9 @@ namespace UnityEngine
         public static string dataPath => AppContext.BaseDirectory;
         public static string version => "1.0";
         public static string productName => "Forge Tax";
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage => SystemLanguage.Korean;
         public static event Action quitting;
         public static void Quit() { if (isQuitting) return; isQuitting = true; quitting?.Invoke(); foreach (var m in PlayerLoop.Behaviours) PlayerLoop.Call(m, "OnApplicationQuit"); }
-        public static void OpenURL(string url) => Debug.Log("OpenURL " + url);
     }
-    public enum RuntimePlatform { LinuxPlayer = 13, WindowsPlayer = 2, OSXPlayer = 1 }
-    public enum SystemLanguage { Korean = 23, English = 10, Japanese = 22, Unknown = 43 }
 
     public static class Debug
     {
@@ -55,32 +50,12 @@ namespace UnityEngine
         public static void LogError(object m, Object context) => LogError(m);
         public static void LogException(Exception e) => Console.Error.WriteLine("exception: " + e);
         public static void LogException(Exception e, Object context) => LogException(e);
-        public static void LogFormat(string f, params object[] a) => Log(string.Format(f, a));
-        public static void LogWarningFormat(string f, params object[] a) => LogWarning(string.Format(f, a));
-        public static void LogErrorFormat(string f, params object[] a) => LogError(string.Format(f, a));
         public static void Assert(bool c, object m = null) { if (!c) LogError("Assertion failed " + m); }
-        public static void DrawLine(Vector3 a, Vector3 b, Color c = default, float d = 0) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c = default, float d = 0) { }
     }
 
     public class YieldInstruction { }
     public class WaitForEndOfFrame : YieldInstruction { }
-    public class WaitForFixedUpdate : YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float s) => seconds = s; }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        float until; public WaitForSecondsRealtime(float s) => until = Time.unscaledTime + s;
-        public override bool keepWaiting => Time.unscaledTime < until;
-    }
-    public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> p; public WaitUntil(Func<bool> p) => this.p = p; public override bool keepWaiting => !p(); }
-    public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> p; public WaitWhile(Func<bool> p) => this.p = p; public override bool keepWaiting => p(); }
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; protected internal set; }
@@ -380,19 +355,11 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public readonly int order; public DefaultExecutionOrder(int order) => this.order = order; }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeReference : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class MinAttribute : Attribute { public readonly float min; public MinAttribute(float min) => this.min = min; }
     [AttributeUsage(AttributeTargets.Field)] public sealed class TextAreaAttribute : Attribute { public TextAreaAttribute() { } public TextAreaAttribute(int a, int b) { } }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string h) { } }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string t) { } }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float h) { } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { public string fileName, menuName; public int order; }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class AddComponentMenu : Attribute { public AddComponentMenu(string m) { } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
@@ -437,9 +404,7 @@ namespace UnityEngine.SceneManagement
             Loader?.Invoke(name);
             sceneLoaded?.Invoke(GetActiveScene(), LoadSceneMode.Single);
         }
-        public static void LoadScene(int index) => LoadScene(active);
         public static AsyncOperation LoadSceneAsync(string name) { var op = new AsyncOperation(); LoadScene(name); op.Complete(); return op; }
-        public static AsyncOperation LoadSceneAsync(int index) => LoadSceneAsync(active);
     }
 }
 

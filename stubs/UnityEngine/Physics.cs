@@ -33,7 +33,6 @@ namespace UnityEngine
         }
         public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
         public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
-        public bool Raycast(Ray ray, out RaycastHit hit, float max) => Physics.Hit(this, ray, max, 0, out hit);
         internal bool Live => enabled && this && gameObject.activeInHierarchy;
     }
     public class BoxCollider : Collider { public Vector3 center, size = Vector3.one; protected override Bounds Local => new Bounds(center, size); }
@@ -179,14 +178,6 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(ray, 0, maxDistance, layerMask, q).ToArray();
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => RaycastAll(new Ray(origin, direction), maxDistance, layerMask, q);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(new Ray(origin, direction), radius, maxDistance, layerMask, q).ToArray();
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            var all = Cast(new Ray(origin, direction), radius, maxDistance, layerMask, q).ToList(); hit = all.FirstOrDefault(); return all.Count > 0;
-        }
-        public static Collider[] OverlapSphere(Vector3 p, float r, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            GameObject.all.ToArray().Where(g => g && g.activeInHierarchy && (layerMask & (1 << g.layer)) != 0).SelectMany(g => g.GetComponents<Collider>())
-                .Where(c => c.Live && (c.bounds.ClosestPoint(p) - p).sqrMagnitude <= r * r).ToArray();
-        public static void SyncTransforms() { }
     }
 
     public sealed class Camera : Behaviour
@@ -216,9 +207,6 @@ namespace UnityEngine
         }
         public Vector3 ScreenToViewportPoint(Vector3 s) => new Vector3(s.x / Screen.width, s.y / Screen.height, s.z);
         public Vector3 ViewportToScreenPoint(Vector3 v) => new Vector3(v.x * Screen.width, v.y * Screen.height, v.z);
-        public Vector3 WorldToScreenPoint(Vector3 p) => ViewportToScreenPoint(WorldToViewportPoint(p));
-        public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(ScreenToViewportPoint(s));
         public Ray ViewportPointToRay(Vector3 v) { var p = ViewportToWorldPoint(new Vector3(v.x, v.y, 1)); return new Ray(transform.position, p - transform.position); }
-        public Ray ScreenPointToRay(Vector3 s) => ViewportPointToRay(ScreenToViewportPoint(s));
     }
 }
