@@ -80,7 +80,7 @@ namespace ForgeTax.Host
         public static Key KeyOf(string s)
         {
             if (s.Length == 1 && char.IsDigit(s[0])) return Enum.Parse<Key>("Digit" + s);
-            var alias = s.ToLowerInvariant() switch { "esc" => "Escape", "-" => "Minus", "=" => "Equals", "`" => "Backquote", "lmb" => null, _ => s };
+            var alias = s.ToLowerInvariant() switch { "esc" => "Escape", "-" => "Minus", "=" => "Equals", "`" => "Backquote", _ => s };
             return Enum.Parse<Key>(alias, true);
         }
 

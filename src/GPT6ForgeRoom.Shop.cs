@@ -6,10 +6,6 @@ public sealed partial class GPT6ForgeRoom
     public bool ShopPresentationReady { get; private set; } = true;
     int swapOffer = -1;
 
-    public void UpdateShop() => SyncSlots();
-
-    partial void OnRunRestored() { if (merchant) merchant.RestoreTrading(); }
-
     // Desk slots mirror Campaign.relics; shop slots show unsold offers once the shop has been revealed.
     void SyncSlots()
     {
@@ -28,7 +24,7 @@ public sealed partial class GPT6ForgeRoom
         if (slot.caption) slot.caption.text = item == null ? "" : ForgeLocalization.T("item." + item.id + ".name", item.name) + price;
     }
 
-    public void DepositHeld()
+    void DepositHeld()
     {
         if (Busy || runComplete) return;
         if (!Held || Held.broken) { Deny(ForgeLocalization.T("notice.deposit_sword")); return; }
@@ -40,7 +36,7 @@ public sealed partial class GPT6ForgeRoom
         RefreshDisplays();
     }
 
-    public void PressReroll()
+    void PressReroll()
     {
         if (Busy || runComplete) return;
         string error = Campaign.Reroll(() => Random.value);
@@ -54,7 +50,7 @@ public sealed partial class GPT6ForgeRoom
     }
 
     // Shop slot: buy. Desk slot: the replacement while swapping, else discard.
-    public void UseRelicSlot(GPT6ForgeInteractable station)
+    void UseRelicSlot(GPT6ForgeInteractable station)
     {
         GPT6ItemSlot slot = station.GetComponentInParent<GPT6ItemSlot>();
         if (!slot || Busy || runComplete) return;
@@ -68,7 +64,7 @@ public sealed partial class GPT6ForgeRoom
         if (replace >= 0)
         {
             swapOffer = -1;
-            if (Campaign.relics[replace] == null || !Campaign.RemoveRelic(replace)) { Deny(ForgeLocalization.T("use.unavailable")); return; }
+            if (!Campaign.RemoveRelic(replace)) { Deny(ForgeLocalization.T("use.unavailable")); return; }
         }
         string error = Campaign.Purchase(offer, replace);
         if (error == ForgeLocalization.T("template.inventory_full"))
@@ -99,14 +95,14 @@ public sealed partial class GPT6ForgeRoom
         SyncSlots(); RefreshDisplays();
     }
 
-    public void CancelSwap()
+    void CancelSwap()
     {
         if (swapOffer < 0) return;
         swapOffer = -1;
         Notice(ForgeLocalization.T("notice.swap_cancelled"));
     }
 
-    public void BuyMerchant(ForgeMerchantItem item)
+    void BuyMerchant(ForgeMerchantItem item)
     {
         if (!item || Busy || runComplete) return;
         int index = item.index;

@@ -6,25 +6,21 @@ using UnityEngine.SceneManagement;
 /// <summary>창구·종·정산: 상납한 검을 용이 걷어 가고, 계약일이 넘어가거나 끝난다.</summary>
 public sealed partial class GPT6ForgeRoom
 {
-    public void UpdateTribute() { }
-
-    public void DrawTributeGUI()
+    void DrawTributeGUI()
     {
         if (dragon) dragon.DrawOverlay();
         if (unlocks) unlocks.DrawEndingOverlay();
     }
 
-    public void ResetTributeState()
+    void ResetTributeState()
     {
         runComplete = won = false; ShopPresentationReady = true; swapOffer = -1;
         if (dragon) dragon.ResetRunPresentation();
         if (merchant) merchant.ResetVisit();
     }
 
-    partial void RestoreWindowSword(GPT6Sword s) => PlaceInWindow(s);
-
     // 창구에 검을 눕히거나, 빈손이면 마지막에 올린 검을 되가져온다.
-    public void UseWindow()
+    void UseWindow()
     {
         if (Busy || runComplete || Campaign.settled) return;
         if (Held) { PlaceInWindow(TakeHeld()); sound.PlayCue(GPT6ForgeAudio.Cue.SwordSet, tributeMouth.position); }
@@ -50,7 +46,7 @@ public sealed partial class GPT6ForgeRoom
         s.transform.SetPositionAndRotation(frame.TransformPoint(center - size.center), lie);
     }
 
-    public void RingBell()
+    void RingBell()
     {
         if (Busy || runComplete || IssuingSwords || Campaign.settled || Campaign.finished) return;
         StartCoroutine(CollectTribute());

@@ -32,7 +32,6 @@ public sealed partial class GPT6ForgeRoom : MonoBehaviour
     public Transform[] supplyPoints;
     public ForgeTicketPaper ticketPaper;
     public ForgeRoundCalendar calendar;
-    public ForgeTributeMeter meter;
     public ForgeEnhancementBalance balance;
     public Texture2D mousePrompt;
     public bool runComplete, won;
@@ -60,10 +59,6 @@ public sealed partial class GPT6ForgeRoom : MonoBehaviour
     GPT6Sword focusedSword; ForgeMerchantItem focusedItem; GPT6WeaponRackSlot focusedRack;
     static readonly Key[] UseKeys = { Key.Digit1, Key.Digit2, Key.Digit3, Key.Digit4, Key.Digit5, Key.Digit6, Key.Digit7, Key.Digit8, Key.Digit9, Key.Digit0, Key.Minus, Key.Equals };
     static readonly string[] UseKeyNames = { "1", "2", "3", "4", "5", "6", "7", "8", "9", "0", "−", "=" };
-
-    // ROOM-B may implement these; unimplemented partial methods vanish.
-    partial void RestoreWindowSword(GPT6Sword s);
-    partial void OnRunRestored();
 
     void Awake()
     {
@@ -101,7 +96,7 @@ public sealed partial class GPT6ForgeRoom : MonoBehaviour
     void Update()
     {
         UpdateFocus();
-        UpdateTribute(); UpdateShop();
+        SyncSlots();
         foreach (var s in Swords) if (s && ForgeEconomy.FinishFever(s, Campaign, balance, Time.time)) FeverEnded(s);
         if (OnAnvil && !OnAnvil.broken && !StartScreenActive) anvilDisplay.ShowRuntimeState(OnAnvil, InFever);
         if (!StartScreenActive && !TutorialActive && !Campaign.finished && !ForgeLanguageMenu.IsOpen) Campaign.Record.seconds += Time.deltaTime;
@@ -171,7 +166,7 @@ public sealed partial class GPT6ForgeRoom : MonoBehaviour
         RefreshDisplays();
     }
 
-    public Coroutine IssueRoundSwords() => StartCoroutine(Issue());
+    void IssueRoundSwords() => StartCoroutine(Issue());
 
     IEnumerator Issue()
     {
@@ -208,16 +203,13 @@ public sealed partial class GPT6ForgeRoom : MonoBehaviour
 
     GPT6Sword TakeHeld() { var s = Held; Held = null; return s; }
 
-    void Hold(GPT6Sword s)
-    {
-        Held = s; s.SetPlace(Place.Held, hand);
-        s.transform.localPosition = Vector3.zero; s.transform.localRotation = Quaternion.identity;
-    }
+    void Hold(GPT6Sword s) { Held = s; Seat(s, Place.Held, hand); }
 
-    void SetOnAnvil(GPT6Sword s)
+    void SetOnAnvil(GPT6Sword s) { OnAnvil = s; if (s) Seat(s, Place.Anvil, anvilSocket); }
+
+    static void Seat(GPT6Sword s, Place place, Transform socket)
     {
-        OnAnvil = s; if (!s) return;
-        s.SetPlace(Place.Anvil, anvilSocket);
+        s.SetPlace(place, socket);
         s.transform.localPosition = Vector3.zero; s.transform.localRotation = Quaternion.identity;
     }
 
@@ -288,8 +280,7 @@ public sealed partial class GPT6ForgeRoom : MonoBehaviour
     {
         if (Held && !r.sword)
         {
-            var s = TakeHeld(); r.sword = s;
-            s.SetPlace(Place.Rack, r.socket); s.transform.localPosition = Vector3.zero; s.transform.localRotation = Quaternion.identity;
+            var s = TakeHeld(); r.sword = s; Seat(s, Place.Rack, r.socket);
             sound.PlayCue(GPT6ForgeAudio.Cue.SwordSet, r.socket.position);
         }
         else if (!Held && r.sword)
@@ -388,9 +379,8 @@ public sealed partial class GPT6ForgeRoom : MonoBehaviour
 
     void Duplicate(GPT6Sword s)
     {
-        var copy = SpawnSword(s.grade, SupplySpot(Swords.Count), s.visualParent, s.visualBranch, s.worldTree, s.seafood, s.funerary);
+        var copy = SpawnSword(s.grade, SupplySpot(Swords.Count + 1), s.visualParent, s.visualBranch, s.worldTree, s.seafood, s.funerary);
         ForgeSavedSword.Capture(s).Apply(copy);
-        copy.SetPlace(Place.Floor); copy.transform.position = SupplySpot(Swords.Count);
         if (copy.Evolution) copy.Evolution.RebuildAfterUndo();
     }
 
@@ -549,18 +539,17 @@ public sealed partial class GPT6ForgeRoom : MonoBehaviour
             var place = (Place)run.places[i]; int rack = run.racks[i];
             if (place == Place.Rack && rackSlots != null && rack >= 0 && rack < rackSlots.Length && rackSlots[rack])
             {
-                var slot = rackSlots[rack]; slot.sword = s;
-                s.SetPlace(Place.Rack, slot.socket); s.transform.localPosition = Vector3.zero; s.transform.localRotation = Quaternion.identity;
+                var slot = rackSlots[rack]; slot.sword = s; Seat(s, Place.Rack, slot.socket);
             }
             else if ((place == Place.Held || place == Place.Heating) && !Held) Hold(s);
             else if (place == Place.Anvil && !OnAnvil) SetOnAnvil(s);
-            else if (place == Place.Tribute) RestoreWindowSword(s);
+            else if (place == Place.Tribute) PlaceInWindow(s);
             else s.SetPlace(Place.Floor);
         }
         if (run.memory != null && run.memoryIndex >= 0 && run.memoryIndex < list.Count) lastStrike = ForgeStrikeMemory.Import(list[run.memoryIndex], run.memory);
         if (run.gateBroken && dragon && dragon.Gate) dragon.Gate.RestoreDamage(run.gateCenter);
         anvilDisplay.ResetForRound();
-        OnRunRestored();
+        if (merchant) merchant.RestoreTrading();
     }
 }
 

@@ -95,7 +95,7 @@ namespace ForgeTax.Host
         {
             var root = new GameObject($"Sword {e.id} / {e.displayName}");
             root.transform.SetParent(PrefabShelf(), false);
-            var visual = Node(root.transform, "Visual", Vector3.zero); var body = Node(visual, "Body", Vector3.zero);
+            var visual = At(root.transform, "Visual", Vector3.zero); var body = At(visual, "Body", Vector3.zero);
             Color glow = energy[e.family]; float top = Top(e.grade), width = .13f + e.grade * .004f;
             var steel = Lit(e.family == Tree ? "Living wood" : "Steel", e.family == Tree ? new Color(.36f, .25f, .14f) : new Color(.62f, .65f, .68f),
                 e.family == Tree ? .1f : .8f, Color.black, e.family == Tree ? "ForgeTax/WorldTree/LivingSurface" : "Universal Render Pipeline/Lit");
@@ -104,7 +104,7 @@ namespace ForgeTax.Host
             Cube(body, "Guard", new Vector3(0, .52f, 0), new Vector3(.5f, .07f, .1f), steel);
             var blade = Cube(body, "Blade", new Vector3(0, (.55f + top) / 2, 0), new Vector3(width, top - .55f, .035f), steel);
             var jewel = Cube(body, "Jewel", new Vector3(0, .52f, -.06f), Vector3.one * .06f, gem, PrimitiveType.Sphere);
-            var contact = Node(body, "Contact", Contact(e.grade));
+            var contact = At(body, "Contact", Contact(e.grade));
             var ambient = Particles(visual, "Ambient", true); var burst = Particles(visual, "Awakening burst", false);
 
             if (e.family == Rune)
@@ -119,7 +119,7 @@ namespace ForgeTax.Host
                 rig.emissiveRenderers = new[] { jewel };
                 rig.ambientParticles = ambient; rig.awakeningParticles = burst;
                 rig.energyArcs = Lines(visual, "Energy arc", 2, 49, glow);
-                var surge = Node(visual, "Awakening surge", new Vector3(0, top * .5f, 0));
+                var surge = At(visual, "Awakening surge", new Vector3(0, top * .5f, 0));
                 Cube(surge, "Surge disc", Vector3.zero, new Vector3(1, 1, .02f), Lit("Surge", glow, 0, glow, "ForgeTax/RuneSurge"), PrimitiveType.Cylinder);
                 rig.surgeRoot = surge;
                 rig.idleClip = new AnimationClip { name = "Runeblade idle" }; rig.awakeningClip = new AnimationClip { name = "Runeblade awaken" };
@@ -133,7 +133,7 @@ namespace ForgeTax.Host
                 rig.grade = e.grade; rig.displayName = e.displayName; rig.height = top;
                 rig.crowns = new[] { Cube(body, "Crown", new Vector3(0, top - .1f, 0), new Vector3(.45f, .3f, .45f), Lit("Leaves", new Color(.2f, .5f, .15f), 0, glow * .3f, "ForgeTax/WorldTree/LivingSurface"), PrimitiveType.Sphere).transform };
                 rig.petals = Enumerable.Range(0, 2).Select(i => Cube(body, "Petal " + (i + 1), new Vector3(i == 0 ? -.18f : .18f, top - .3f, 0), new Vector3(.12f, .02f, .08f), gem).transform).ToArray();
-                var orbit = Node(visual, "Orbit", new Vector3(0, top * .6f, 0));
+                var orbit = At(visual, "Orbit", new Vector3(0, top * .6f, 0));
                 Cube(orbit, "Seed", new Vector3(.35f, 0, 0), Vector3.one * .04f, gem, PrimitiveType.Sphere);
                 rig.orbits = new[] { orbit };
                 rig.surfaces = new Renderer[] { blade };
@@ -206,17 +206,11 @@ namespace ForgeTax.Host
         /// <summary>Inactive root "Prefabs" (kept across scene loads) that holds the templates: a template stays active
         /// itself, so its clones come out active, but nothing under the inactive root wakes or is found as live.</summary>
         static Transform shelf;
-        // the prefab assets: kept across scene loads, never awake, never found as scene objects
         static Transform PrefabShelf()
         {
             if (shelf) return shelf;
             var go = new GameObject("Prefabs") { hideFlags = HideFlags.HideAndDontSave }; go.SetActive(false); Object.DontDestroyOnLoad(go);
             return shelf = go.transform;
-        }
-
-        static Transform Node(Transform parent, string name, Vector3 position)
-        {
-            var t = new GameObject(name).transform; t.SetParent(parent, false); t.localPosition = position; return t;
         }
 
         static MeshRenderer Cube(Transform parent, string name, Vector3 position, Vector3 size, Material material, PrimitiveType type = PrimitiveType.Cube)

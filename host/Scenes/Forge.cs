@@ -95,7 +95,7 @@ namespace ForgeTax.Host
             foreach (float x in new[] { -.3f, .05f, .4f, .75f }) Part(window, "Square-section iron bar", new Vector3(x, 1.85f, -.16f), new Vector3(.035f, .45f, .035f), iron, true);
             Part(window, "Security crossbar", new Vector3(.22f, 1.62f, -.16f), new Vector3(1.5f, .04f, .04f), iron, true);
             Part(window, "Pass-through lip", new Vector3(.22f, 1.12f, -.16f), new Vector3(1.5f, .02f, .06f), iron);
-            room.dragon = Dragon(window, room, iron, ember, sparks, stone);
+            room.dragon = Dragon(window, room, iron, ember, sparks);
 
             // ---- 04 / BELL: the bell the player rings to call the dragon ----
             var bell = At(R, "04 / BELL", new Vector3(2.0f, 0, 2.05f));
@@ -114,7 +114,6 @@ namespace ForgeTax.Host
             Label(meterRoot, "Delivered caption", new Vector3(-.32f, 1.68f, -.02f), "올려놓은 가치", .0018f, TextAnchor.MiddleLeft);
             meter.currentText = Label(meterRoot, "Delivered value", new Vector3(.32f, 1.58f, -.02f), "0", .012f, TextAnchor.MiddleRight);
             meter.lamp = Part(meterRoot, "Ready lamp", new Vector3(.3f, 1.96f, -.02f), Vector3.one * .04f, Paint("Lamp glass", new Color(.07f, .12f, .075f)), false, PrimitiveType.Sphere).GetComponent<Renderer>();
-            room.meter = meter;
 
             // ---- 09 / LEDGER: round, quota and wallet ----
             var ledger = At(R, "09 / LEDGER", new Vector3(-1.6f, 0, 2.28f));
@@ -263,7 +262,7 @@ namespace ForgeTax.Host
         }
 
         // ---- the dragon beyond the window: claw, eye, fire, debris, lights, voice clips ----
-        static ForgeDragonTribute Dragon(Transform window, GPT6ForgeRoom room, Material iron, Material ember, Material sparks, Material stone)
+        static ForgeDragonTribute Dragon(Transform window, GPT6ForgeRoom room, Material iron, Material ember, Material sparks)
         {
             var root = At(window, "Dragon", Vector3.zero);
             var dragon = root.gameObject.AddComponent<ForgeDragonTribute>();
