@@ -56,29 +56,35 @@ namespace UnityEngine
         public bool detectCollisions = true;
         public CollisionFlags collisionFlags { get; private set; }
         protected override Bounds Local => new Bounds(center, new Vector3(radius * 2, height, radius * 2));
+        // the fixed colliders it can meet (not its own, not triggers, not bodies)
+        Collider[] Solids() => GameObject.all.ToArray().Where(g => g && g.activeInHierarchy && !g.transform.IsChildOf(transform))
+            .SelectMany(g => g.GetComponents<Collider>()).Where(c => c.Live && !c.isTrigger && c is not CharacterController && !c.attachedRigidbody).ToArray();
+        // a plain collision: sideways moves stop at solids above its step, and it stands on the highest top beneath it within a step
         public CollisionFlags Move(Vector3 motion)
         {
-            // no collision but the ground: it stands on the highest collider top under it within a step
-            var from = transform.position;
+            var from = transform.position; var solids = Solids();
             float feet = bounds.min.y;
-            transform.position += motion;
+            collisionFlags = CollisionFlags.None;
+            bool Free() { var b = bounds; var body = new Bounds(b.center + Vector3.up * stepOffset * .5f, b.size - new Vector3(skinWidth, stepOffset, skinWidth)); return !solids.Any(c => c.bounds.Intersects(body)); }
+            foreach (var side in new[] { new Vector3(motion.x, 0, motion.z), new Vector3(motion.x, 0, 0), new Vector3(0, 0, motion.z) })
+            {
+                if (side == Vector3.zero) continue;
+                transform.position = from + side;
+                if (Free()) break;
+                transform.position = from; collisionFlags = CollisionFlags.Sides;
+            }
+            transform.position += Vector3.up * motion.y;
             isGrounded = false;
             if (motion.y <= 0)
             {
                 var p = transform.position; float ground = float.NegativeInfinity;
-                foreach (var go in GameObject.all.ToArray())
-                    if (go && go.activeInHierarchy && go != gameObject)
-                        foreach (var c in go.GetComponents<Collider>())
-                        {
-                            if (!c.Live || c.isTrigger || c is CharacterController) continue;
-                            var b = c.bounds;
-                            if (p.x >= b.min.x && p.x <= b.max.x && p.z >= b.min.z && p.z <= b.max.z && b.max.y <= feet + stepOffset) ground = Mathf.Max(ground, b.max.y);
-                        }
+                foreach (var b in solids.Select(c => c.bounds))
+                    if (p.x >= b.min.x && p.x <= b.max.x && p.z >= b.min.z && p.z <= b.max.z && b.max.y <= feet + stepOffset) ground = Mathf.Max(ground, b.max.y);
                 float drop = bounds.min.y - ground;
-                if (drop <= skinWidth) { transform.position += Vector3.up * (-drop); isGrounded = true; }
+                if (drop <= skinWidth) { transform.position += Vector3.up * (-drop); isGrounded = true; collisionFlags |= CollisionFlags.Below; }
             }
             velocity = Time.deltaTime > 0 ? (transform.position - from) / Time.deltaTime : Vector3.zero;
-            return collisionFlags = isGrounded ? CollisionFlags.Below : CollisionFlags.None;
+            return collisionFlags;
         }
         public bool SimpleMove(Vector3 speed) { Move(speed * Time.deltaTime); return true; }
     }

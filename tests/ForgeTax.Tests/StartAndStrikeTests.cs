@@ -130,6 +130,18 @@ public sealed class StartAndStrikeTests
     }
 
     [Fact]
+    public void WalkingMovesOnTheFloorAndStopsAtTheWalls()
+    {
+        Title(); StartRun();
+        var body = room.player.transform; var start = body.position;
+        Play.Do("hold S", "wait 1", "release S", "frames 2");
+        Assert.True(Vector3.Distance(start, body.position) > .5f);
+        Play.Do("hold A", "wait 6", "release A", "frames 2");
+        Assert.Equal(start.y, body.position.y, 2);
+        Assert.InRange(body.position.x, -2.9f, 2.9f);
+    }
+
+    [Fact]
     public void AnUnheatedSwordStaysOffTheAnvil()
     {
         Title(); StartRun();
