@@ -5,6 +5,6 @@ public static class ForgeRewardPresentation
     public static string EffectLabel(ForgeProc proc)
     {
         var item = ForgeEconomy.Item(proc.item);
-        return item == null ? proc.text : ForgeLocalization.T("item." + item.id + ".name", item.name) + "  " + proc.text;
+        return item == null ? proc.text : item.Name + "  " + proc.text;
     }
 }

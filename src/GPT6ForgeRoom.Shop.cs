@@ -21,7 +21,7 @@ public sealed partial class GPT6ForgeRoom
     static void ShowSlot(GPT6ItemSlot slot, ForgeItemDefinition item, string price)
     {
         slot.SetRelic(item);
-        if (slot.caption) slot.caption.text = item == null ? "" : ForgeLocalization.T("item." + item.id + ".name", item.name) + price;
+        if (slot.caption) slot.caption.text = item == null ? "" : item.Name + price;
     }
 
     void DepositHeld()
@@ -77,8 +77,8 @@ public sealed partial class GPT6ForgeRoom
         swapOffer = -1;
         telemetry.Purchase(false);
         SyncSlots();
-        string id = Campaign.offers[offer].id; ForgeItemDefinition item = ForgeEconomy.Item(id);
-        Notice(ForgeLocalization.F("notice.bought", ForgeLocalization.T("item." + id + ".name", item.name)));
+        string id = Campaign.offers[offer].id;
+        Notice(ForgeLocalization.F("notice.bought", ForgeEconomy.Item(id).Name));
         foreach (GPT6ItemSlot slot in deskSlots)
             if (slot && Campaign.relics[slot.index]?.id == id)
             { slot.Reveal(0); sound.PlayCue(GPT6ForgeAudio.Cue.RelicAcquire, slot.transform.position); }
@@ -91,7 +91,7 @@ public sealed partial class GPT6ForgeRoom
         if (relic == null || !Campaign.RemoveRelic(slot.index)) return;
         sound.PlayCue(GPT6ForgeAudio.Cue.RelicDiscard, slot.transform.position);
         ForgeItemDefinition item = ForgeEconomy.Item(relic.id);
-        Notice(ForgeLocalization.F("notice.relic_discarded", item == null ? relic.id : ForgeLocalization.T("item." + item.id + ".name", item.name)));
+        Notice(ForgeLocalization.F("notice.relic_discarded", item == null ? relic.id : item.Name));
         SyncSlots(); RefreshDisplays();
     }
 

@@ -498,7 +498,7 @@ public sealed partial class GPT6ForgeRoom : MonoBehaviour
         if (uses.Count > 0)
             ForgeReadableUI.Caption(w / 2, h - 150 * scale, w - 40, string.Join("   ", uses.Select((id, i) =>
                 (id == selectedUse ? "▶ " : "") + (i < UseKeyNames.Length ? UseKeyNames[i] + " " : "") +
-                ForgeLocalization.T("item." + id + ".name", ForgeEconomy.Item(id)?.name ?? id) + " ×" + Campaign.Uses(id))) + "   [Q]");
+                (ForgeEconomy.Item(id)?.Name ?? id) + " ×" + Campaign.Uses(id))) + "   [Q]");
         if (notice.Length > 0) ForgeReadableUI.Caption(w / 2, h - 90 * scale, 900 * scale, notice);
     }
 

@@ -19,7 +19,7 @@ public sealed class ForgeMerchantOffer
         {
             if (IsSword) { int sword = SwordId; return ForgeLocalization.T("sword." + sword + ".name", Array.Find(ForgeCodex.Entries, e => e.id == sword)?.name ?? ForgeLocalization.T("ui.iron_sword")); }
             var item = ForgeEconomy.Item(id);
-            return item == null ? id : ForgeLocalization.T("item." + id + ".name", item.name);
+            return item == null ? id : item.Name;
         }
     }
 }

@@ -9,6 +9,7 @@ using System;
     public double goldFraction, goldMinimum;
     // 改版后遗物只有持有/未持有：上限 1，未到出现轮次为 0
     public int Cap(int round) => consumable || round < min ? 0 : 1;
+    public string Name => ForgeLocalization.T("item." + id + ".name", name);
 }
 
 /// <summary>One effect that fired on a strike: the item, its printed text and the sword's value around it.</summary>
