@@ -297,6 +297,7 @@ public sealed partial class GPT6ForgeRoom : MonoBehaviour
     {
         busy++;
         s.SetPlace(Place.Heating, furnaceMouth); s.transform.localPosition = Vector3.zero;
+        s.element = Campaign.selectedElement; // the loadout's element relic tints the glow and bursts at each strike
         sound.Heat(); s.SetGlow(.55f);
         yield return new WaitForSeconds(.9f);
         s.heated = true; busy--;
@@ -344,6 +345,7 @@ public sealed partial class GPT6ForgeRoom : MonoBehaviour
         if (warded) sound.HitOutcome(ForgeOutcome.None, r.streak); else sound.PlayStrike(r);
         impact.Burst(r);
         foreach (var p in r.procs) if (!string.IsNullOrEmpty(p.item)) impact.RelicBurst(p.item);
+        impact.RelicBurst(ForgeReworkRules.ElementId(s.element));
         player.Punch(r.outcome == ForgeOutcome.GreatSuccess ? 1.2f : r.destroyed ? 1f : .55f);
         if (r.valueAfter > r.valueBefore) player.RewardKick((float)Math.Min(1.4, r.valueAfter / Math.Max(1, r.valueBefore) - .6));
         ForgeCodex.Discover(s); ForgeAchievements.ObserveRun(Campaign);

@@ -62,13 +62,21 @@ public sealed class ShopTests
     public void DepositedSwordBuysARelicAndGoldRerollsTheShelf()
     {
         var room = Day(2); var c = room.Campaign; c.wallet = 1000;
-        Take(room); Use(room, room.vending.intake);
+        var elemental = room.GetComponentsInChildren<ParticleSystem>(true).Single(p => p.name == "Relic elemental burst");
+        var s = ToAnvil(room); Play.Do("click");
+        Assert.Equal((ForgeElement.Iron, 0), (s.element, elemental.particleCount)); // no element relic: plain iron, no burst
+        Play.Do("click right"); Use(room, room.vending.intake);
         Assert.Equal(1, c.swordCredits);
         Shows("Credit counter> 01");
-        string id = c.offers[1].id;
+        c.offers[1].id = "growth"; string id = c.offers[1].id;
         Use(room, room.shopSlots[1]);
         Assert.Equal((id, 0), (c.relics[0]?.id, c.swordCredits));
         Assert.Equal(ForgeLocalization.T("item." + id + ".name"), room.deskSlots[0].caption.text);
+        s = ToAnvil(room); // heated after the purchase: the element tints its glow and bursts at the strike
+        Assert.Equal((ForgeElement.Growth, ForgeReworkRules.Tint(ForgeElement.Growth) * s.ForgeHeat * 1.3f), (s.element, s.steel.material.GetColor("_EmissionColor")));
+        Play.Do("click");
+        Assert.Equal(20, elemental.particleCount);
+        Play.Do("click right");
         double price = c.RerollPrice; var before = c.offers.Select(o => o.id + o.sold).ToArray();
         Use(room, room.vending.redButton);
         Assert.Equal((1, 1000 - price), (c.rerolls, c.wallet));
