@@ -24,7 +24,7 @@ namespace Steamworks
         internal static readonly Dictionary<Type, List<Delegate>> listeners = new();
 
         internal static string Folder => Environment.GetEnvironmentVariable("FORGE_STEAM_DIR") is { Length: > 0 } d ? d
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ForgeTax", "steam");
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "ForgeTax", "steam");
         internal static string File_ => Path.Combine(Folder, "achievements.json");
 
         public static bool Init()

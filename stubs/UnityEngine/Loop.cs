@@ -32,7 +32,7 @@ namespace UnityEngine
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static bool isQuitting { get; internal set; }
-        public static string persistentDataPath => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ForgeTax");
+        public static string persistentDataPath => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "ForgeTax");
         public static string dataPath => AppContext.BaseDirectory;
         public static string version => "1.0";
         public static string productName => "Forge Tax";
