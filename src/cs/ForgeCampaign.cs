@@ -146,7 +146,7 @@ public sealed class ForgeCampaign
         if (NoHeatingRequired) supplyAllGrade = Math.Max(supplyAllGrade, 7);
         supplyGrade = Math.Max(supplyAllGrade, Math.Max(2 * Rank("silverpermit"), nextSupplyGrade));
         nextSupplyGrade = 0;
-        selectedElement = ForgeElement.Iron;
+        if (!relics.Any(r => r != null && ForgeReworkRules.Element(r.id) == selectedElement)) selectedElement = ForgeElement.Iron;
         for (int i = 0; i < relics.Length; i++) if (relics[i] != null) { if (ForgeEconomy.Item(relics[i].id) == null) relics[i] = null; else relics[i].rank = 1; }
         roundOfferedGrade = 0;
         interestRate = .05 + .02 * Rank("ledger"); interestCap = Quota * (2 + Rank("safe"));
@@ -259,7 +259,7 @@ public sealed class ForgeCampaign
         offer.sold = true;
         foreach (var o in offers) if (o != null && o.id == offer.id) o.sold = true;
         if (selectedElement == ForgeElement.None) selectedElement = ForgeReworkRules.Element(offer.id);
-        if (selectedElement != ForgeElement.None && Rank(ForgeReworkRules.ElementId(selectedElement)) == 0) selectedElement = relics.Where(r => r != null).Select(r => ForgeReworkRules.Element(r.id)).FirstOrDefault(e => e != ForgeElement.None);
+        if (selectedElement != ForgeElement.None && !relics.Any(r => r != null && ForgeReworkRules.Element(r.id) == selectedElement)) selectedElement = relics.Where(r => r != null).Select(r => ForgeReworkRules.Element(r.id)).FirstOrDefault(e => e != ForgeElement.None);
         RefreshStockPrices();
         RefreshInterest();
         return null;
@@ -364,7 +364,7 @@ public sealed class ForgeCampaign
         if (offer.id == "delivery") deliveryBonus += 2 * offer.quantity;
         else if (offer.id == "oblivion") { missedTributes--; oblivionBought++; oblivionUsed++; }
         else if (!offer.IsSword) AddUses(offer.id, offer.quantity);
-        if (merchantOffers.Length > 0 && merchantOffers.All(o => o != null && o.sold)) merchantSoldOut = true;
+        if (merchantOffers.Length > 0 && merchantOffers.All(o => o == null || o.sold)) merchantSoldOut = true;
         RefreshInterest();
         return null;
     }

@@ -43,6 +43,22 @@ public class EvolutionTests
     }
 
     [Fact]
+    public void Presentations_move_their_parts_around_an_empty_inspector_slot()
+    {
+        var citadel = new GameObject("Citadel"); citadel.SetActive(false);
+        var rock = new GameObject("Rock").transform; rock.localPosition = Vector3.right;
+        var towers = citadel.AddComponent<CitadelPresentation>();
+        (towers.surfaces, towers.pendants, towers.rocks) = (new Renderer[0], new Transform[] { null }, new[] { null, rock });
+        citadel.SetActive(true); towers.Sample(0);
+        Assert.Equal(1f, rock.localPosition.x);
+        var shard = new GameObject("Shard").transform; shard.localPosition = Vector3.right;
+        var sea = new GameObject("Seafood").AddComponent<ForgeTax.Seafood.SeafoodPresentation>();
+        (sea.surfaces, sea.tassels, sea.fragments) = (new Renderer[0], new Transform[] { null }, new[] { null, shard });
+        sea.Sample(0);
+        Assert.InRange(shard.localPosition.x, .9f, 1.1f);
+    }
+
+    [Fact]
     public void The_runeblade_preview_steps_stages_and_awakens()
     {
         TestSetup.FreshSave(); Program.Start("runeblade-preview");

@@ -119,8 +119,14 @@ public sealed class RulesTests
         Assert.False(c.RemoveRelic(8));
         Assert.Null(c.Purchase(1));
         Assert.Equal(("seal", 0), (c.relics[1].id, c.swordCredits));
+        (c.relics[2], c.relics[3], c.relics[4]) = (new ForgeRelic { id = "fire", rank = 1 }, new ForgeRelic { id = "water", rank = 1 }, null);
+        c.selectedElement = ForgeElement.Water; c.swordCredits = 1;
+        Assert.Null(c.Purchase(2));
+        Assert.Equal(ForgeElement.Water, c.selectedElement); // an owned element stays chosen
         c.Settle(c.Quota, Zero);
         Assert.Equal(T("ui.144f266455"), c.Purchase(2));
+        Assert.True(c.NextRound());
+        Assert.Equal(ForgeElement.Water, c.selectedElement); // and into the next day
     }
 
     [Fact]
@@ -362,7 +368,7 @@ public sealed class RulesTests
         spawned.worldTree = spawned.debugSpawned = true;
         ForgeCodex.Discover(spawned);
         Assert.Null(ForgeCodex.Find(102)); // debug swords are not discoveries
-        Assert.Equal(new[] { "FORGE_TREE20" }, earned); // FIRST10 is earned without a notice
+        Assert.Equal(new[] { "FORGE_FIRST10", "FORGE_TREE20" }, earned);
         TestSetup.Restart();
         Assert.Equal(20, ForgeCodex.Find(110).best);
         Assert.True(ForgeAchievements.Has("FORGE_FIRST10") && ForgeAchievements.Has("FORGE_TREE20"));

@@ -127,13 +127,14 @@ public sealed class ShopTests
     [Fact]
     public void MerchantSellsASwordAndAnInstantDeliveryThenLeaves()
     {
-        var room = MerchantDay(new ForgeMerchantOffer { id = "worldtree", grade = 2, price = 1100, firstPrice = 1100 },
-            new ForgeMerchantOffer { id = "delivery", price = 600, firstPrice = 600 });
+        var room = MerchantDay(null, new ForgeMerchantOffer { id = "worldtree", grade = 2, price = 1100, firstPrice = 1100 },
+            new ForgeMerchantOffer { id = "delivery", price = 600, firstPrice = 600 }); // an empty slot gets no card
         var c = room.Campaign; int swords = room.Swords.Count;
         Use(room, room.merchant.Items[0]);
         Assert.Equal((swords + 1, 18900d), (room.Swords.Count, c.wallet));
         Assert.True(room.Held && room.Held.worldTree && room.Held.grade == 2);
-        Shows(string.Format(T("notice.bought"), c.merchantOffers[0].Name));
+        Assert.Equal((false, true), (room.merchant.Items[0].gameObject.activeSelf, room.merchant.Items[1].gameObject.activeSelf));
+        Shows(string.Format(T("notice.bought"), c.merchantOffers[1].Name));
         Play.Do("click right");
         Use(room, room.merchant.Items[1]);
         Assert.Equal((2, 0, 18300d), (c.deliveryBonus, c.Uses("delivery"), c.wallet));

@@ -16,8 +16,8 @@ namespace ForgeTax.Standalone
     {
         if (block != null) return; block = new MaterialPropertyBlock();
         rests = new Quaternion[pendants.Length]; positions = new Vector3[rocks.Length];
-        for (int i = 0; i < rests.Length; i++) rests[i] = pendants[i].localRotation;
-        for (int i = 0; i < positions.Length; i++) positions[i] = rocks[i].localPosition;
+        for (int i = 0; i < rests.Length; i++) if (pendants[i]) rests[i] = pendants[i].localRotation;
+        for (int i = 0; i < positions.Length; i++) if (rocks[i]) positions[i] = rocks[i].localPosition;
     }
     private void LateUpdate() { if (rig) Sample(rig.TimeValue, rig.BurstAge); }
     public void Sample(float time, float age = 99)

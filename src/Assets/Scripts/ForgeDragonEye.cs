@@ -41,7 +41,7 @@ public sealed class ForgeDragonEye : MonoBehaviour
 
     void OnEnable()
     {
-        age = 0; blinkAge = -1; blinkAt = 7.2f; rage = 0;
+        age = glanceAt = 0; blinkAge = -1; blinkAt = 7.2f; rage = 0;
     }
     void LateUpdate()
     {

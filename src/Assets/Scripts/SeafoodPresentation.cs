@@ -25,9 +25,9 @@ namespace ForgeTax.Seafood
         if (block != null) return;
         block = new MaterialPropertyBlock();
         rest = new Quaternion[tassels.Length];
-        for (int i = 0; i < rest.Length; i++) rest[i] = tassels[i].localRotation;
+        for (int i = 0; i < rest.Length; i++) if (tassels[i]) rest[i] = tassels[i].localRotation;
         fragmentPositions = new Vector3[fragments.Length]; fragmentRotations = new Quaternion[fragments.Length];
-        for (int i = 0; i < fragments.Length; i++) { fragmentPositions[i] = fragments[i].localPosition; fragmentRotations[i] = fragments[i].localRotation; }
+        for (int i = 0; i < fragments.Length; i++) if (fragments[i]) { fragmentPositions[i] = fragments[i].localPosition; fragmentRotations[i] = fragments[i].localRotation; }
         currentGradients = new Gradient[currents.Length]; currentAlpha = new GradientAlphaKey[currents.Length][]; currentPoints = new Vector3[currents.Length][];
         for (int i = 0; i < currents.Length; i++) currentPoints[i] = new Vector3[currents[i] ? currents[i].positionCount : 0];
         for (int i = 0; i < currents.Length; i++)

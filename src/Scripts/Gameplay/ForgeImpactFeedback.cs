@@ -123,7 +123,7 @@ public sealed class ForgeImpactFeedback : MonoBehaviour
             };
             embers.Emit(parameters, 1);
         }
-        contactLight.transform.position = at + Vector3.up * .08f;
+        contactLight.transform.position = at + Vector3.up * .08f; contactLight.color = new Color(1f, .47f, .1f);
         pulse = great ? 8f : 2.5f;
         if (great)
         {

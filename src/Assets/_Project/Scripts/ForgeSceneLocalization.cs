@@ -10,7 +10,7 @@ public sealed class ForgeSceneLocalization : MonoBehaviour {
         gameObject.AddComponent<ForgeLanguageFonts>().Initialize(owner);
     }
     void Start() {
-        TextMesh[] texts = FindObjectsByType<TextMesh>(FindObjectsInactive.Include);
+        TextMesh[] texts = FindObjectsByType<TextMesh>(FindObjectsInactive.Include, FindObjectsSortMode.None);
         for (int i = 0; i < texts.Length; i++) {
             TextMesh text = texts[i]; string korean = text.text;
             if (korean != "추 첨 표" && korean != "× 지움    + 추가" && korean != "강화 위험은 모루 확률에 반영" &&

@@ -72,7 +72,7 @@ public sealed class ForgeSettingsRuntime : MonoBehaviour
     {
         if (Time.unscaledTime < nextScan) return;
         nextScan = Time.unscaledTime + .25f;
-        foreach (var source in FindObjectsByType<AudioSource>(FindObjectsInactive.Include))
+        foreach (var source in FindObjectsByType<AudioSource>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             if (!source.GetComponent<ForgeAudioGain>())
             {
                 var gain = source.gameObject.AddComponent<ForgeAudioGain>();

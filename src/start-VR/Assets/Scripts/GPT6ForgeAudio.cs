@@ -339,6 +339,7 @@ public sealed class GPT6ForgeAudio : MonoBehaviour
         for (int i = 0; i < dropClips.Length; i++)
             if (dropClips[i] != null && i != previousDrop && i != olderDrop)
                 dropCandidates[availableCount++] = i;
+        if (availableCount == 0) for (int i = 0; i < dropClips.Length; i++) if (dropClips[i] != null) dropCandidates[availableCount++] = i;
         if (availableCount == 0) return;
         int variant = dropCandidates[dropRandom.Next(availableCount)];
         olderDrop = previousDrop;

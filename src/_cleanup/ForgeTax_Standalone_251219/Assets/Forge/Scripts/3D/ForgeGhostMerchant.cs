@@ -52,7 +52,7 @@ public sealed class ForgeGhostMerchant : MonoBehaviour
         ForgeSwordEvolutionSet evo=Resources.Load<ForgeSwordEvolutionSet>("Forge/SwordEvolution");
         for(int i=0;i<room.Campaign.merchantOffers.Length;i++)
         {
-            ForgeMerchantOffer offer=room.Campaign.merchantOffers[i];
+            ForgeMerchantOffer offer=room.Campaign.merchantOffers[i];if(offer==null)continue;
             GameObject card=new GameObject("Offer "+i+" / "+offer.Name);card.transform.SetParent(stock,false);
             int columns = room.Campaign.merchantOffers.Length > 6 ? 4 : room.Campaign.merchantOffers.Length > 4 ? 3 : 2;
             card.transform.localPosition=new Vector3((i%columns-(columns-1)*.5f)*(columns>=3?.58f:.86f),i<columns?1.8f:1.34f,1.22f);
@@ -198,16 +198,17 @@ public sealed class ForgeGhostMerchant : MonoBehaviour
 
     public void Sold(int index)
     {
-        if(index >= 0 && index < items.Count)
-            items[index].gameObject.SetActive(!items[index].Offer.sold);
+        var item=items.Find(x=>x.index==index);
+        if(item)item.gameObject.SetActive(!item.Offer.sold);
         if(Ready && System.Array.TrueForAll(room.Campaign.merchantOffers,o=>o==null||o.sold))
             StartCoroutine(Depart());
     }
 
     public void InstantPurchaseFX(int index)
     {
-        if(!mist || index < 0 || index >= items.Count)return;
-        var emit = new ParticleSystem.EmitParams{position=items[index].transform.position,startColor=new Color(.38f,.86f,.82f,.65f),startLifetime=.75f,startSize=.035f};
+        var item=items.Find(x=>x.index==index);
+        if(!mist || !item)return;
+        var emit = new ParticleSystem.EmitParams{position=item.transform.position,startColor=new Color(.38f,.86f,.82f,.65f),startLifetime=.75f,startSize=.035f};
         for(int i=0;i<12;i++){emit.velocity=Random.insideUnitSphere*.12f+Vector3.up*.16f;mist.Emit(emit,1);}
     }
 }
