@@ -128,6 +128,8 @@ public sealed class ForgeCampaign
         var relic = Array.Find(relics, x => x != null && x.id == id);
         return relic != null && relic.rank > 0 ? 1 : 0;
     }
+    // 元素遗物不进牌组（Rank 恒为 0），是否持有直接看遗物栏
+    private bool Owns(ForgeElement e) => relics.Any(r => r != null && ForgeReworkRules.Element(r.id) == e);
     public double BaseQuota => resumedBaseQuota > 0 ? resumedBaseQuota : ForgeEconomy.Data.config.Quota(round);
     public double Quota => Math.Max(0, ForgeEconomy.Round((BaseQuota * (contractInk ? .8 : 1)) * (Rank("letter") > 0 ? .95 : 1) - tributeCredit));
     public void BeginRound()
@@ -146,7 +148,7 @@ public sealed class ForgeCampaign
         if (NoHeatingRequired) supplyAllGrade = Math.Max(supplyAllGrade, 7);
         supplyGrade = Math.Max(supplyAllGrade, Math.Max(2 * Rank("silverpermit"), nextSupplyGrade));
         nextSupplyGrade = 0;
-        if (!relics.Any(r => r != null && ForgeReworkRules.Element(r.id) == selectedElement)) selectedElement = ForgeElement.Iron;
+        if (!Owns(selectedElement)) selectedElement = ForgeElement.Iron;
         for (int i = 0; i < relics.Length; i++) if (relics[i] != null) { if (ForgeEconomy.Item(relics[i].id) == null) relics[i] = null; else relics[i].rank = 1; }
         roundOfferedGrade = 0;
         interestRate = .05 + .02 * Rank("ledger"); interestCap = Quota * (2 + Rank("safe"));
@@ -259,7 +261,7 @@ public sealed class ForgeCampaign
         offer.sold = true;
         foreach (var o in offers) if (o != null && o.id == offer.id) o.sold = true;
         if (selectedElement == ForgeElement.None) selectedElement = ForgeReworkRules.Element(offer.id);
-        if (selectedElement != ForgeElement.None && !relics.Any(r => r != null && ForgeReworkRules.Element(r.id) == selectedElement)) selectedElement = relics.Where(r => r != null).Select(r => ForgeReworkRules.Element(r.id)).FirstOrDefault(e => e != ForgeElement.None);
+        if (selectedElement != ForgeElement.None && !Owns(selectedElement)) selectedElement = relics.Where(r => r != null).Select(r => ForgeReworkRules.Element(r.id)).FirstOrDefault(e => e != ForgeElement.None);
         RefreshStockPrices();
         RefreshInterest();
         return null;
