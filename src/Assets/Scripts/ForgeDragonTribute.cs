@@ -323,7 +323,7 @@ public sealed partial class ForgeDragonTribute : MonoBehaviour
             if(ForgeTributeGate.ExceedsOpening(limb)&&limb.size.x+limb.size.y>widest){largest=limb;widest=limb.size.x+limb.size.y;}
         }
         // Stop when the wide dimension contacts the short stile/gap, not at the apex of a slit's arc.
-        hitDistance=Mathf.Clamp(-.16f-largest.max.z,.055f,.30f);
+        hitDistance=Mathf.Clamp(ForgeTributeGate.Plane-largest.max.z,.055f,.30f);
         Vector3 viewPos=room.view.transform.localPosition;Quaternion viewRot=room.view.transform.localRotation;
         System.Action<float,float,float> pose=(distance,tilt,grip)=>{
             Vector3 forward=new Vector3(0,Mathf.Max(0,tilt)*.0025f,distance);
