@@ -143,10 +143,10 @@ public sealed class ForgeUnlockPresentation : MonoBehaviour
         GUI.color = new Color(tone.r, tone.g, tone.b, fade * lightAlpha);
         GUI.DrawTexture(new Rect(compact ? -5 : 20, compact ? -5 : -14, compact ? 172 : width - 40, compact ? 172 : height - 45), halo);
         // A restrained settling scale (original -> ~1.085 -> 1) and damped float make the rated craft feel alive.
-        float scaleYaw = 1f + .085f * Mathf.Exp(-age * 6f) * Mathf.Sin(Mathf.Clamp01(age / .24f) * Mathf.PI);
+        float pictureScale = 1f + .085f * Mathf.Exp(-age * 6f) * Mathf.Sin(Mathf.Clamp01(age / .24f) * Mathf.PI);
         var pictureRect = compact ? new Rect(4f, 2f, 154f, 154f) : current.unlock ? new Rect(36, 35, 338, 338) : new Rect(62, 24, 286, 225);
         pictureRect.center += Vector2.up * Mathf.Sin(age * 1.9f) * 3f;
-        Vector2 center = pictureRect.center; pictureRect.size *= scaleYaw; pictureRect.center = center;
+        Vector2 center = pictureRect.center; pictureRect.size *= pictureScale; pictureRect.center = center;
         if (current.picture) { GUI.color = new Color(1, 1, 1, fade); GUI.DrawTexture(pictureRect, current.picture, ScaleMode.ScaleToFit, true); }
         string body = current.args == null ? ForgeLocalization.T(current.key) : ForgeLocalization.F(current.key, current.args);
         if (compact)
