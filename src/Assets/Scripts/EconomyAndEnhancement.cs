@@ -27,8 +27,7 @@ public sealed class ForgeEnhancementBalance : ScriptableObject
         float[] percent = rows[Mathf.Clamp(grade, 0, maxGrade)].Values();
         for (int i = 0; i < 5; i++)
             if (float.IsNaN(percent[i]) || float.IsInfinity(percent[i]) || percent[i] < 0) throw new InvalidOperationException("Invalid forge probability.");
-        double destructionExact = Math.Clamp(percent[0], 0f, 100f);
-        double destroy = destructionExact;
+        double destroy = Math.Clamp(percent[0], 0f, 100f);
         // Modifiers deliberately do not become undocumented automatic Destruction relief: no nonzero destruction is scaled and no below-0.1 % remainder is moved.
         float successBonus = SafeBonus(modifiers.successWeightBonusPercent), greatBonus = SafeBonus(modifiers.greatSuccessWeightBonusPercent);
         percent[3] *= 1f + successBonus / 100f;
