@@ -199,7 +199,7 @@ public sealed class ForgeLanguageMenu : MonoBehaviour
     void DrawHome()
     {
         float y = room.StartScreenActive ? 192 : 132;
-        var oldFont = buttonText; buttonText = new GUIStyle(buttonText) { fontSize = 32 };
+        var oldButtonText = buttonText; buttonText = new GUIStyle(buttonText) { fontSize = 32 };
         if (Button(new Rect(390, y, 500, 52), T("resume"))) Close(); y += 64;
         if (Button(new Rect(390, y, 500, 52), "Language")) ShowPage(Page.Language); y += 64;
         if (Button(new Rect(390, y, 500, 52), T("settings"))) ShowPage(Page.Settings); y += 64;
@@ -211,7 +211,7 @@ public sealed class ForgeLanguageMenu : MonoBehaviour
             if (Button(new Rect(390, y, 500, 52), T("returnTitle"))) confirmation = "title"; y += 64;
         }
         if (Button(new Rect(390, y, 500, 52), T("quit"))) confirmation = "quit";
-        buttonText = oldFont;
+        buttonText = oldButtonText;
     }
     void DrawSettings()
     {
@@ -252,11 +252,11 @@ public sealed class ForgeLanguageMenu : MonoBehaviour
         }
         else
         {
-            float code = Mathf.Min(60, 400 / Mathf.Max(1, ForgeLocalization.Languages.Count));
-            languageScroll = GUI.BeginScrollView(new Rect(334, 220, 830, 410), languageScroll, new Rect(0, 0, 805, ForgeLocalization.Languages.Count * code));
+            float rowHeight = Mathf.Min(60, 400 / Mathf.Max(1, ForgeLocalization.Languages.Count));
+            languageScroll = GUI.BeginScrollView(new Rect(334, 220, 830, 410), languageScroll, new Rect(0, 0, 805, ForgeLocalization.Languages.Count * rowHeight));
             var oldButtonFont = buttonText.font;
             buttonText.font = ForgeLocalization.UniversalFont;
-            int row = 0; foreach (var info in ForgeLocalization.Languages) if (Button(new Rect(0, row++ * code, 805, Mathf.Min(48, code - 4)), info.nativeName, ForgeLocalization.LanguageCode == info.code)) ForgeLocalization.SetLanguage(info.code, true);
+            int row = 0; foreach (var info in ForgeLocalization.Languages) if (Button(new Rect(0, row++ * rowHeight, 805, Mathf.Min(48, rowHeight - 4)), info.nativeName, ForgeLocalization.LanguageCode == info.code)) ForgeLocalization.SetLanguage(info.code, true);
             buttonText.font = oldButtonFont;
             GUI.EndScrollView();
         }
