@@ -161,9 +161,9 @@ public sealed class GPT6ForgeAudio : MonoBehaviour
 
     AudioSource CreateSource(string label, float volume, float spatial)
     {
-        GameObject object_ = new GameObject(label);
-        object_.transform.SetParent(transform, false);
-        AudioSource source = object_.AddComponent<AudioSource>();
+        GameObject go = new GameObject(label);
+        go.transform.SetParent(transform, false);
+        AudioSource source = go.AddComponent<AudioSource>();
         source.volume = volume;
         source.spatialBlend = spatial;
         source.minDistance = 1.5f;
@@ -212,18 +212,18 @@ public sealed class GPT6ForgeAudio : MonoBehaviour
             if (Time.unscaledTime < nextDenied) return;
             nextDenied = Time.unscaledTime + 0.3f;
         }
-        bool spatial = cue == Cue.MenuClick || cue == Cue.MenuOpen || cue == Cue.MenuClose;
+        bool menuCue = cue == Cue.MenuClick || cue == Cue.MenuOpen || cue == Cue.MenuClose;
         AudioClip clip = interactionClips[(int)cue];
         if (clip == null) return;
         if (cue == Cue.SwordLift && secondLift != null && liftSequence++ % 2 == 1) clip = secondLift;
-        AudioSource source = spatial ? menuVoice : cue == Cue.SwordFeed ? feedVoice : cue == Cue.TributeBell ? bellVoice : cue == Cue.SwordDamage ? damageVoice : cue == Cue.ShopReroll ? rerollVoice : cue == Cue.SwordSet ? contactVoice : null;
+        AudioSource source = menuCue ? menuVoice : cue == Cue.SwordFeed ? feedVoice : cue == Cue.TributeBell ? bellVoice : cue == Cue.SwordDamage ? damageVoice : cue == Cue.ShopReroll ? rerollVoice : cue == Cue.SwordSet ? contactVoice : null;
         if (source == null) { foreach (AudioSource candidate in interactionVoices) if (!candidate.isPlaying) { source = candidate; break; } }
         if (source == null) source = interactionVoices[interactionSequence % interactionVoices.Length];
         source.Stop();
         source.transform.position = position;
         source.clip = clip;
         source.volume = cueGains[(int)cue];
-        source.spatialBlend = spatial || cue == Cue.WardArm || cue == Cue.ElementSelect ? 0 : cue == Cue.TributeBell ? 0.55f : 0.25f;
+        source.spatialBlend = menuCue || cue == Cue.WardArm || cue == Cue.ElementSelect ? 0 : cue == Cue.TributeBell ? 0.55f : 0.25f;
         source.pitch = 1;
         if (cue == Cue.SwordFeed) DuckAmbience(clip.length, 0.72f);
         interactionSequence++;
