@@ -127,7 +127,7 @@ public sealed class ForgeAnvilDisplay : MonoBehaviour
         bool effectFeverActive = ForgeReworkRules.FeverVisible(sword.effects, Time.time);
         float feverEnvelope = effectFeverActive ? ForgeReworkRules.FeverEnvelope(ForgeReworkRules.FeverAge(sword.effects, Time.time)) : 0f;
 
-        if (streakText != null) streakText.text = effectFeverActive ? Mathf.Max(0f, sword.effects.feverUntil - Time.time - 0.2f).ToString("0.0") + "s" : sword.effects.charge >= 10 ? ForgeLocalization.T("fever.ready") : sword.effects.charge + " / 10";
+        if (streakText != null) streakText.text = effectFeverActive ? Mathf.Max(0f, sword.effects.feverUntil - Time.time - ForgeReworkRules.FeverGrace).ToString("0.0") + "s" : sword.effects.charge >= 10 ? ForgeLocalization.T("fever.ready") : sword.effects.charge + " / 10";
         int mask = effectFeverActive && feverEnvelope > 0f ? 1023 : !fever ? (1 << Mathf.Clamp(sword.effects.charge, 0, 10)) - 1 : 0;
         if (chainPegs != null && (mask != shownChargeMask || fever != shownChargeFever))
         {
