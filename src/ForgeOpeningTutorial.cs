@@ -118,7 +118,7 @@ public sealed class ForgeOpeningTutorial : MonoBehaviour
         ClearLine();
         yield return Focus("Streak", streakTarget, Frontal(room.anvilDisplay.transform, streakTarget, 1.3f), 50f);
         room.anvilDisplay.BeginTutorialChargeDemo();
-        yield return Say("charge_hits", "망치질할 때마다 신들림 횟수가 올라가.", "Every hammer strike builds up Frenzy.", ForgeDragonMurmur.Mood.Low, false, 3.4f);
+        yield return Say("charge_hits", "망치질할 때마다 신들림 횟수가 올라가.", "Every hammer strike builds up Frenzy.", ForgeDragonMurmur.Mood.Low, false, ForgeAnvilDisplay.TutorialChargeDemoSeconds);
         yield return Say("streak", "검 하나에 10번을 채우면, 다음 타격에 신들림이 발동해.", "Build up ten strikes on one sword. Frenzy starts on the next strike.");
         yield return Say("streak_safety", "신들림 중에는 검이 파괴되지 않아", "Your sword cannot break while it lasts.");
         room.anvilDisplay.EndTutorialChargeDemo();
