@@ -123,8 +123,8 @@ public sealed class ForgeOpeningTutorial : MonoBehaviour
         yield return Say("streak_safety", "신들림 중에는 검이 파괴되지 않아", "Your sword cannot break while it lasts.");
         room.anvilDisplay.EndTutorialChargeDemo();
 
-        var slot = FindFirstObjectByType<ForgeTicketPaper>(); Vector3 ticketTarget = slot ? slot.transform.position : room.anvilDisplay.transform.position;
-        ClearLine(); yield return Focus("Tickets", ticketTarget, slot ? Frontal(slot.transform, ticketTarget, 1.65f) : Toward(ticketTarget, 1.65f), 51);
+        var paper = FindFirstObjectByType<ForgeTicketPaper>(); Vector3 ticketTarget = paper ? paper.transform.position : room.anvilDisplay.transform.position;
+        ClearLine(); yield return Focus("Tickets", ticketTarget, paper ? Frontal(paper.transform, ticketTarget, 1.65f) : Toward(ticketTarget, 1.65f), 51);
         yield return Say("draw", "네가 망치를 칠 때마다\n여기서 결과 하나가 뽑혀.", "Every time you swing your hammer,\none result is drawn from here.");
         yield return Say("tickets", "표가 많을수록 뽑힐 가능성도 높아져.", "More tickets mean a higher chance of being drawn.");
 
