@@ -107,10 +107,10 @@ public sealed class ForgeOpeningTutorial : MonoBehaviour
         yield return Say("heat", "검을 집었으면 먼저 달궈.", "Pick up a sword, then heat it first.");
 
         ClearLine();
-        string anvilStage = "Anvil"; Vector3 anvilTarget = room.anvilSocket.position;
+        Vector3 anvilTarget = room.anvilSocket.position;
         Vector3 anvilPosition = room.anvilSocket.position;
         Vector3 anvilForward = Vector3.ProjectOnPlane(room.anvilDisplay.transform.forward, Vector3.up);
-        yield return Focus(anvilStage, anvilTarget, anvilPosition - anvilForward.normalized * 1.45f + Vector3.up * 0.7f, 55);
+        yield return Focus("Anvil", anvilTarget, anvilPosition - anvilForward.normalized * 1.45f + Vector3.up * 0.7f, 55);
         yield return Say("anvil", "달궜으면 모루에 올려.", "Once it's hot, put it on the anvil.");
         yield return Say("hit", "그리고 쳐.", "Then strike it.");
 
