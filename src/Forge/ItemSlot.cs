@@ -74,9 +74,8 @@ public sealed class GPT6ItemSlot : MonoBehaviour
         reveal = null;
     }
     /// <summary>Null clears the shelf; a ForgeItemDefinition names the object on it.</summary>
-    public void SetRelic(ForgeItemDefinition item)
+    public void SetRelic(ForgeItemDefinition definition)
     {
-        ForgeItemDefinition definition = item;
         if (Application.isPlaying && visualId != (definition == null ? null : definition.id))
         {
             CancelReveal();
