@@ -299,8 +299,8 @@ public sealed class ForgeCampaign
             if (offer == null || offer.sold) continue;
             if (offer.id == "ward" && offer.quantity > 1)
             {
-                double base1 = offer.firstPrice > 0 ? offer.firstPrice : offer.price / offer.PriceMultiplier;
-                offer.firstPrice = base1 / offer.quantity; offer.quantity = 1;
+                double bundlePrice = offer.firstPrice > 0 ? offer.firstPrice : offer.price / offer.PriceMultiplier;
+                offer.firstPrice = bundlePrice / offer.quantity; offer.quantity = 1;
             }
             if (offer.firstPrice > 0) offer.price = Math.Ceiling(offer.firstPrice * offer.PriceMultiplier / 10) * 10;
         }
