@@ -72,7 +72,7 @@ public sealed class ForgeDragonTailDeath : MonoBehaviour
         wind = Source("Tail / displaced air", 0.15f);
         growl.clip = dragon.growlClip; growl.pitch = 0.7f; growl.loop = true;
         var shroud = growl.gameObject.AddComponent<AudioLowPassFilter>(); shroud.cutoffFrequency = 1450f;
-        var elementary = growl.gameObject.AddComponent<AudioReverbFilter>(); elementary.reverbPreset = AudioReverbPreset.Cave;
+        var cavern = growl.gameObject.AddComponent<AudioReverbFilter>(); cavern.reverbPreset = AudioReverbPreset.Cave;
         arcs = new[] { ForgeElectricalFailureAudio.Arc(0), ForgeElectricalFailureAudio.Arc(1), ForgeElectricalFailureAudio.Arc(2) };
         powerCut = ForgeElectricalFailureAudio.PowerCut();
         swish = Noise("Tail air pressure", 0.36f, true);
