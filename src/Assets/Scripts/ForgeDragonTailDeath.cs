@@ -254,7 +254,7 @@ public sealed class ForgeDragonTailDeath : MonoBehaviour
                 Physics.IgnoreCollision(c, room.player.GetComponent<Collider>());
         }
         bool struck = false, dustStarted = false; Vector3 fallEnd = start; Quaternion fallRotation = rotation; float hitAt = 0f;
-        const float sweep = .62f;
+        const float sweep = SweepDuration;
         for (float elapsed = 0; elapsed < 2.35f; elapsed += Time.deltaTime)
         {
             var u = Mathf.Clamp01(elapsed / sweep);
