@@ -16,11 +16,11 @@ public static class ForgeDragonTailMesh
             var u = i / 44f;
             var ring = Radius(u);
             var centre = Center(u);
-            for (var s = 0; s <= 14; s++)
+            for (var s = 0; s <= sides; s++)
             {
-                var a = s * Mathf.PI * 2f / 14f;
+                var a = s * Mathf.PI * 2f / sides;
                 vertices.Add(centre + new Vector3(Mathf.Cos(a) * ring, Mathf.Sin(a) * ring * .78f, 0));
-                uv.Add(new Vector2(s / 14f, u * 5f));
+                uv.Add(new Vector2((float)s / sides, u * 5f));
             }
         }
         for (var r = 0; r < segments - 1; r++)
