@@ -32,8 +32,7 @@ public sealed class ForgeSwordMetamorphosis : MonoBehaviour
     }
     void Capture(GameObject model, List<Shell> destination, bool follow)
     {
-        MeshRenderer[] mesh = model.GetComponentsInChildren<MeshRenderer>();
-        foreach (MeshRenderer source in mesh)
+        foreach (MeshRenderer source in model.GetComponentsInChildren<MeshRenderer>())
         {
             MeshFilter filter = source.GetComponent<MeshFilter>();
             if (!source.enabled || !filter || !filter.sharedMesh || source.name.StartsWith("Outline")) continue;
